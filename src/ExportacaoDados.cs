@@ -1,0 +1,407 @@
+using System;
+
+/// <summary>
+/// Wraps saving to the program's own format and the CSV, text and chart exports. Each save dialog
+/// is opened by whoever handles the matching event, and that handler writes the chosen path back
+/// into a field of this class.
+/// </summary>
+public class ExportacaoDados : IDisposable
+{
+  public readonly InterfaceArquivosExp interfaceArquivosExp;
+	/// <summary>
+	/// Must be set before ExportaGrafico is called, because that method calls it without a null
+	/// check.
+	/// </summary>
+	public Grafico    grafico1;
+	public     string              arquivo;
+	public     string              arquivo_csv;
+	public     string              arquivo_txt;
+	public     string              arquivo_graf;
+	public     string              nome_arquivo_anteriormente_salvo;
+	/// <summary>
+	/// Once true, SalvaArquivosFHF(true) stops opening a dialog and writes straight to arquivo.
+	/// </summary>
+	public     bool                arquivo_anteriormente_salvo;
+	/// <summary>
+	/// Export-type code sent to the status bar: 0 for a native save, 1 for data or comments, 2 for
+	/// the chart.
+	/// </summary>
+	public     int                 texto_barra_status_3;
+	public     string              texto_barra_status_4;
+
+
+    public event _EventHandler_AbreSaveDialogCSV   EventoSaveDialogCSV;
+    public event _EventHandler_AbreSaveDialogTXT   EventoSaveDialogTXT;
+    public event _EventHandler_AbreSaveDialogFHF   EventoSaveDialogFHF;
+    public event _EventHandler_AbreSaveDialogGrafico   EventoSaveDialogGrafico;
+    public event _EventHandler_NomeArquivo2        EventoAtualizaNomeArquivo;
+    public event _EventHandler_AtualizaBarraStatusExportação EventoAtualizaBarraStatusExportação;
+    public event _EventHandler_AtualizaBarraStatusExportação1 EventoAtualizaBarraStatusExportação1;
+    public event _EventHandler_SalvaPathsArquivosRecentes    EventoSalvaPathsArquivosRecentes;
+    public ExportacaoDados() { }// ExportacaoDados
+
+    private void LiberaRecursos()
+    {
+    }
+
+    public void ExportaArquivosCSV()
+    {
+
+        // Stays "CANCELADO" when no handler is subscribed or the user closes the dialog. The check
+        // below treats both cases the same way.
+        string caminho_arquivo = null;
+
+        // atualiza barra de status
+
+        texto_barra_status_3 = 1;
+        DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+
+        caminho_arquivo = DisparaEventoAbreSaveDialogCSV();
+
+        if (caminho_arquivo == "CANCELADO")
+        {
+            texto_barra_status_4 = "Exportação de dados cancelada";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return;
+        }
+
+        //  escrita de  dados  para  formato  csv
+        if (!(this.interfaceArquivosExp.EscreveArquivoCSV(caminho_arquivo)))
+        {
+          // A successful CSV export leaves the status bar as it is, so only the failure path posts
+          // a message.
+          System.Windows.Forms.MessageBox.Show("ERRO 080: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+
+            texto_barra_status_4 = "Erro ao exportar dados";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return;
+        }
+    } // exportaarquivoscsv
+
+
+
+
+    /// <summary>
+    /// The handler is copied to a local first, so if it is unsubscribed between the null check and
+    /// the call, the call cannot hit null. Every raise_ method below uses the same pattern.
+    /// </summary>
+    protected void raise_EventoSaveDialogCSV()
+    {
+        _EventHandler_AbreSaveDialogCSV eventHandler = null;
+        eventHandler = EventoSaveDialogCSV;
+        if (!(eventHandler == null))
+        {
+            eventHandler();
+        }
+    }
+
+
+    public string DisparaEventoAbreSaveDialogCSV()
+    {
+        // The sentinel is preset because the dialog handler only overwrites arquivo_csv when a
+        // file was chosen.
+        arquivo_csv = "CANCELADO";
+        raise_EventoSaveDialogCSV();
+        return arquivo_csv;
+    }
+
+
+
+
+    public void ExportaComentariosTXT()
+    {
+        string pdg_file_path = null;
+
+        // atualiza barra de status
+
+        texto_barra_status_3 = 1;
+        DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+
+        // string.Copy throws if a handler leaves arquivo_txt null.
+        pdg_file_path = string.Copy(DisparaEventoAbreSaveDialogTXT());
+        if (pdg_file_path == "CANCELADO")
+        {
+            texto_barra_status_4 = "Exportação de dados cancelada";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return;
+        }
+
+        // A failed comment export only updates the status bar. No message box is shown, unlike the
+        // other exports.
+        if (!(this.interfaceArquivosExp.EscreveArquivoTXT(pdg_file_path)))
+        {
+            texto_barra_status_4 = "Erro ao exportar dados";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return;
+        }
+        return;
+    } // exportacomentariost
+
+    protected void raise_EventoSaveDialogTXT()
+    {
+        _EventHandler_AbreSaveDialogTXT eventHandler = null;
+        eventHandler = EventoSaveDialogTXT;
+        if (!(eventHandler == null))
+        {
+            eventHandler();
+        }
+    }
+
+
+    public string DisparaEventoAbreSaveDialogTXT()
+    {
+        arquivo_txt = "CANCELADO";
+        raise_EventoSaveDialogTXT();
+        return arquivo_txt;
+    }
+
+
+
+
+    //  Save Arquivos  FHF  //
+    public bool SalvaArquivosFHF( bool salvardireto )
+    {
+        // A direct save needs both the request and an earlier successful save. Otherwise the
+        // dialog is opened.
+        if (salvardireto && arquivo_anteriormente_salvo)
+        {
+            // If arquivo no longer matches the last saved name, no status update is sent, and the
+            // current arquivo is written with salvardireto still true.
+            if (arquivo == nome_arquivo_anteriormente_salvo)
+            {
+                texto_barra_status_3 = 0;
+                DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+                arquivo = nome_arquivo_anteriormente_salvo;
+                salvardireto = true;
+            }
+        }
+        else
+        {
+            texto_barra_status_3 = 0;
+            DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+            // This also overwrites the field arquivo, so after a cancel the field holds
+            // "CANCELADO".
+            arquivo = DisparaEventoAbreSaveDialogFHF();
+            salvardireto = false;
+        }
+
+        if (arquivo == "CANCELADO")
+        {
+            texto_barra_status_4 = "Procedimento cancelado por usuário";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return false;
+        }
+        else if (!(this.interfaceArquivosExp.EscreveArquivoFHF(this.arquivo, salvardireto ) ))
+        {
+            System.Windows.Forms.MessageBox.Show("ERRO 077: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+
+            // limpa status de exportacao //
+            arquivo = "CANCELADO";
+            // On a write failure, arquivo_anteriormente_salvo and nome_arquivo_anteriormente_salvo
+            // keep their earlier values.
+            this.texto_barra_status_4 = "Erro ao salvar. Não foi possivel salvar o arquivo especificado";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+
+            return false;
+        }
+        else
+        {
+            // The name and recent-files handlers run before the flag and the last saved name are
+            // updated. While they run, those fields still hold the previous save's values.
+            DisparaEventoAtualizaNomeArquivo(arquivo);
+            DisparaEventoSalvaPathsArquivosRecentes();
+            arquivo_anteriormente_salvo = true;
+
+            nome_arquivo_anteriormente_salvo = arquivo;
+            return true;
+
+        }
+    }    // salvaarquivosfhf
+
+
+
+    protected void raise_EventoSaveDialogFHF()
+    {
+        _EventHandler_AbreSaveDialogFHF eventHandler = null;
+        eventHandler = EventoSaveDialogFHF;
+        if (!(eventHandler == null))
+        {
+            eventHandler();
+        }
+    }
+
+
+    /// <summary>
+    /// Unlike the other dialog helpers, this writes into arquivo itself rather than into its own
+    /// field.
+    /// </summary>
+    public string DisparaEventoAbreSaveDialogFHF()
+    {
+        arquivo = "CANCELADO";
+        raise_EventoSaveDialogFHF();
+        return arquivo;
+    }
+
+
+
+
+    public void ExportaGrafico()
+    {
+        string arquivo_grafico = null;
+
+        // atualiza barra de status
+
+        texto_barra_status_3 = 2;
+        DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+
+        arquivo_grafico = DisparaEventoAbreSaveDialogGrafico();
+
+
+        // Chart export sends code 2 to the status bar and uses its own cancel text. Otherwise it
+        // follows the CSV flow.
+        if (arquivo_grafico == "CANCELADO")
+        {
+            texto_barra_status_4 = "Exportação de gráfico cancelada";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return;
+        }
+
+        if (!this.grafico1.ExportaGrafico(arquivo_grafico))
+        {
+            System.Windows.Forms.MessageBox.Show("ERRO 082: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+
+            texto_barra_status_4 = "Erro ao exportar gráfico";
+            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            return;
+        }
+
+    }    // exportagrafico
+
+
+    protected void raise_EventoSaveDialogGrafico()
+    {
+        _EventHandler_AbreSaveDialogGrafico eventHandler = null;
+        eventHandler = EventoSaveDialogGrafico;
+        if (!(eventHandler == null))
+        {
+            eventHandler();
+        }
+    }
+
+
+    public string DisparaEventoAbreSaveDialogGrafico()
+    {
+        arquivo_graf = "CANCELADO";
+        raise_EventoSaveDialogGrafico();
+        return arquivo_graf;
+    }
+
+
+
+
+    //  AtualizaNomeArquivoAberto  //
+    protected void raise_EventoAtualizaNomeArquivo(string value0)
+    {
+        _EventHandler_NomeArquivo2 eventHandler = null;
+        eventHandler = EventoAtualizaNomeArquivo;
+        if (!(eventHandler == null))
+        {
+            eventHandler(value0);
+        }
+    }
+
+
+    public void DisparaEventoAtualizaNomeArquivo(string arquivo)
+    {
+        raise_EventoAtualizaNomeArquivo(arquivo);
+    }
+
+
+    //
+    //Atualiza Barra status relacionada com exportacao para arquivo FHF
+    //
+    protected void raise_EventoAtualizaBarraStatusExportação(int value0)
+    {
+        _EventHandler_AtualizaBarraStatusExportação eventHandler = null;
+        eventHandler = EventoAtualizaBarraStatusExportação;
+        if (!(eventHandler == null))
+        {
+            eventHandler(value0);
+        }
+    }
+
+
+    public void DisparaEventoEventoAtualizaBarraStatusExportação(int texto_barra_status_3)
+    {
+        raise_EventoAtualizaBarraStatusExportação(texto_barra_status_3);
+    }
+
+
+    protected void raise_EventoAtualizaBarraStatusExportação1(string value0)
+    {
+        _EventHandler_AtualizaBarraStatusExportação1 eventHandler = null;
+        eventHandler = EventoAtualizaBarraStatusExportação1;
+        if (!(eventHandler == null))
+        {
+            eventHandler(value0);
+        }
+    }
+
+
+    public void DisparaEventoEventoAtualizaBarraStatusExportação1(string texto_barra_status_4)
+    {
+        raise_EventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+    }
+
+
+
+    /// <summary>
+    /// Only the flag is set. nome_arquivo_anteriormente_salvo stays unchanged, so a later direct
+    /// save still compares against it.
+    /// </summary>
+    public void AtualizaFlagArquivoSalvo()
+    {
+        arquivo_anteriormente_salvo = true;
+    }
+
+
+    protected void raise_EventoSalvaPathsArquivosRecentes()
+    {
+        _EventHandler_SalvaPathsArquivosRecentes eventHandler = null;
+        eventHandler = EventoSalvaPathsArquivosRecentes;
+        if (!(eventHandler == null))
+        {
+            eventHandler();
+        }
+    }
+
+
+    public void DisparaEventoSalvaPathsArquivosRecentes()
+    {
+        raise_EventoSalvaPathsArquivosRecentes();
+    }
+
+
+
+    /// <summary>
+    /// The finally block makes sure interfaceArquivosExp is disposed even if LiberaRecursos throws.
+    /// </summary>
+    protected virtual void Dispose(bool disposing)
+    {
+        if (disposing)
+            try
+            {
+                this.LiberaRecursos();
+            }
+            finally
+            {
+                ((IDisposable)this.interfaceArquivosExp).Dispose();
+            }
+    }
+    public void Dispose()
+    {
+        this.Dispose(true);
+        System.GC.SuppressFinalize(this);
+    }
+
+}
