@@ -2,6 +2,7 @@ using System;
 using System.Timers;
 using System.Windows.Forms;
 using System.Globalization;
+using GALROVEX;
 
 
 
@@ -16,7 +17,7 @@ public class Atualizacao_SW_Emb : IDisposable
     public Serial portaSerial;
     public Modbus modbus1;
 
-    public readonly InterfaceArquivosFirmware interfaceArquivosFirmware;
+    public readonly InterfaceArquivosFirmware interfaceArquivosFirmware = new InterfaceArquivosFirmware();
 
     /// <summary>
     /// Static, so all instances share these timers. Only one update can be timed at a time.
@@ -93,6 +94,8 @@ public class Atualizacao_SW_Emb : IDisposable
     {
         portaSerial = portaSerial3;
         modbus1 = modbus2;
+        TimerEspera.Elapsed += new ElapsedEventHandler(OnTimerEvent);
+        TimerTimeOut.Elapsed += new ElapsedEventHandler(OnTimeOutEvent);
     }
 
 

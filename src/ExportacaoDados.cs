@@ -7,7 +7,7 @@ using System;
 /// </summary>
 public class ExportacaoDados : IDisposable
 {
-  public readonly InterfaceArquivosExp interfaceArquivosExp;
+  public readonly InterfaceArquivosExp interfaceArquivosExp = new InterfaceArquivosExp();
 	/// <summary>
 	/// Must be set before ExportaGrafico is called, because that method calls it without a null
 	/// check.

@@ -881,6 +881,64 @@ public class Grafico : IDisposable
 		}
 	}
 
+	//Exporta o grafico mostrado em tela para um arquivo de imagem (bmp, jpg ou png conforme a extensao)
+	//A escala ja deve ter sido calculada pelo desenho em tela
+	public bool ExportaGrafico(string arquivo)
+	{
+		Graphics grafico_tela = grafico1;
+		try
+		{
+			int largura = panel1.Width, altura = panel1.Height;
+			if (mostrar_varias_barras)
+			{
+				//Somente a janela de barras visivel em tela
+				largura = Math.Max(largura_Panel2, (int)((num_med_a_mostrar - med_inicial_grafico) * (largura_varias_barras + largura_espaco_varias_barras) + largura_espaco_varias_barras + 2 * 70 + 7));
+			}
+			using (Bitmap imagem = new Bitmap(largura, altura))
+			using (Graphics grafico_imagem = Graphics.FromImage(imagem))
+			{
+				grafico1 = grafico_imagem;
+				exportacao_selecionada = true;
+				grafico1.FillRectangle(new SolidBrush(cor_fundo), 0, 0, largura, altura);
+				if (medicao_selecionada)
+				{
+					Desenha_barras_grafico(largura, altura);
+					Desenha_eixos(largura, altura);
+					if (mostrar_varias_barras)
+					{
+						Desenha_estaticos(largura, altura);
+					}
+					Desenha_título_eixos(largura, altura);
+					Desenha_titulo_subtitulo(largura, altura);
+					Desenha_numeros_eixo_Y(largura, altura);
+				}
+				string extensao = System.IO.Path.GetExtension(arquivo).ToLowerInvariant();
+				if (extensao == ".bmp")
+				{
+					imagem.Save(arquivo, System.Drawing.Imaging.ImageFormat.Bmp);
+				}
+				else if (extensao == ".jpg" || extensao == ".jpeg")
+				{
+					imagem.Save(arquivo, System.Drawing.Imaging.ImageFormat.Jpeg);
+				}
+				else
+				{
+					imagem.Save(arquivo, System.Drawing.Imaging.ImageFormat.Png);
+				}
+			}
+			return true;
+		}
+		catch (Exception)
+		{
+			return false;
+		}
+		finally
+		{
+			grafico1 = grafico_tela;
+			exportacao_selecionada = false;
+		}
+	}
+
 	//Calcula o fundo e as linhas de referencia do grafico, em funçãoo dos valores dos dados a mostrar
 	public void Calcula_fundo_escala()
 	{

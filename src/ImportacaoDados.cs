@@ -5,7 +5,7 @@ public partial class ImportacaoDados : IDisposable
 	/// <summary>
 	/// Only Dispose uses this in the shown code.
 	/// </summary>
-	public readonly InterfaceArquivosExp interfaceArquivosExp;
+	public readonly InterfaceArquivosExp interfaceArquivosExp = new InterfaceArquivosExp();
 	public Dados dados1;
 	public Pasta pasta1;
 	public bool barra_status_erro_ao_abrir;

@@ -1,4 +1,7 @@
 using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
 using System.Windows.Forms;
 
 public class InterfaceArquivosExp : IDisposable {
@@ -23,6 +26,106 @@ public class InterfaceArquivosExp : IDisposable {
 
     public void InicializacaoInterfaceArquivosExp(Dados dados4) {
         this.dados1 = dados4;
+    }
+
+    /// <summary>
+    /// Grava todas as pastas de dados1 no formato FHF: "FHF" + versão 1, número de pastas e, por
+    /// pasta, nome, número de medições e as medições. Inteiros de 32 bits big-endian; textos com o
+    /// tamanho em bytes seguido dos bytes UTF-8. salvardireto não muda o conteúdo gravado.
+    /// </summary>
+    public bool EscreveArquivoFHF(string arquivo, bool salvardireto) {
+        try {
+            using (FileStream fluxo = new FileStream(arquivo, FileMode.Create, FileAccess.Write)) {
+                void EscreveUInt(uint valor) {
+                    fluxo.WriteByte((byte)(valor >> 24));
+                    fluxo.WriteByte((byte)(valor >> 16));
+                    fluxo.WriteByte((byte)(valor >> 8));
+                    fluxo.WriteByte((byte)valor);
+                }
+                void EscreveTexto(string texto) {
+                    byte[] bytes = Encoding.UTF8.GetBytes(texto ?? "");
+                    EscreveUInt((uint)bytes.Length);
+                    fluxo.Write(bytes, 0, bytes.Length);
+                }
+                fluxo.Write(new byte[] { (byte)'F', (byte)'H', (byte)'F', 1 }, 0, 4);
+                EscreveUInt(dados1.Le_numero_pastas());
+                for (uint p = 0; p < dados1.Le_numero_pastas(); p++) {
+                    Pasta pasta = dados1.LePasta(p);
+                    EscreveTexto(pasta.nome_pasta);
+                    EscreveUInt(pasta.numero_medicoes);
+                    for (uint m = 0; m < pasta.numero_medicoes; m++) {
+                        Medicao_HFM medicao = pasta.medicao_HFM[m];
+                        EscreveTexto(medicao.nome_medicao);
+                        EscreveUInt(medicao.umidade);
+                        EscreveUInt(medicao.especificacao_medicao);
+                        EscreveTexto(medicao.latitude);
+                        EscreveTexto(medicao.longitude);
+                        EscreveTexto(medicao.comentario);
+                    }
+                }
+            }
+        }
+        catch (Exception) {
+            return false;
+        }
+        dados1.dados_nao_salvos = false;
+        return true;
+    }
+
+    /// <summary>
+    /// Exporta todas as medições em CSV (separador ";", decimais com "."), com as coordenadas UTM
+    /// calculadas por Converte_coordenadas_UTM.
+    /// </summary>
+    public bool EscreveArquivoCSV(string arquivo) {
+        try {
+            using (StreamWriter escritor = new StreamWriter(arquivo, false, Encoding.UTF8)) {
+                escritor.WriteLine("Pasta;Medição;Umidade (%);Especificação;Latitude;Longitude;Zona UTM;Hemisfério;Easting (m);Northing (m)");
+                for (uint p = 0; p < dados1.Le_numero_pastas(); p++) {
+                    Pasta pasta = dados1.LePasta(p);
+                    for (uint m = 0; m < pasta.numero_medicoes; m++) {
+                        Medicao_HFM medicao = pasta.medicao_HFM[m];
+                        CoordenadasUTM coordenadas = new CoordenadasUTM();
+                        Converte_coordenadas_UTM(pasta, m, coordenadas);
+                        hemisferio = coordenadas.hemisferio == 1 ? "N" : "S";
+                        linha = pasta.nome_pasta + ";" + medicao.nome_medicao + ";" +
+                            (medicao.umidade / 10.0).ToString("0.0", CultureInfo.InvariantCulture) + ";" +
+                            medicao.especificacao_medicao + ";" + medicao.latitude + ";" + medicao.longitude + ";" +
+                            coordenadas.zona_UTM + ";" + hemisferio + ";" +
+                            coordenadas.Easting.ToString("0.00", CultureInfo.InvariantCulture) + ";" +
+                            coordenadas.Northing.ToString("0.00", CultureInfo.InvariantCulture);
+                        escritor.WriteLine(linha);
+                    }
+                }
+            }
+            return true;
+        }
+        catch (Exception) {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Exporta os comentários: por pasta uma linha "Pasta: nome" e uma linha "medição: comentário"
+    /// para cada medição comentada.
+    /// </summary>
+    public bool EscreveArquivoTXT(string arquivo) {
+        try {
+            using (StreamWriter escritor = new StreamWriter(arquivo, false, Encoding.UTF8)) {
+                for (uint p = 0; p < dados1.Le_numero_pastas(); p++) {
+                    Pasta pasta = dados1.LePasta(p);
+                    escritor.WriteLine("Pasta: " + pasta.nome_pasta);
+                    for (uint m = 0; m < pasta.numero_medicoes; m++) {
+                        if (!string.IsNullOrEmpty(pasta.medicao_HFM[m].comentario)) {
+                            escritor.WriteLine(pasta.medicao_HFM[m].nome_medicao + ": " + pasta.medicao_HFM[m].comentario);
+                        }
+                    }
+                }
+            }
+            return true;
+        }
+        catch (Exception) {
+            return false;
+        }
     }
 
     /// <summary>

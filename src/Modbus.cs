@@ -1,5 +1,6 @@
 using System;
 using System.Timers;
+using GALROVEX;
 
 public partial class Modbus : IDisposable
 {
