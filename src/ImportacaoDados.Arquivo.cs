@@ -10,7 +10,7 @@ public partial class ImportacaoDados
 	/// lido; um arquivo que não é FHF, truncado ou com tamanhos absurdos deixa dados1 vazio e
 	/// retorna false.
 	/// </summary>
-	private bool AbreArquivoFHF(string arquivo)
+	public bool AbreArquivoFHF(string arquivo)
 	{
 		dados1.ApagaTodasPastas();
 		List<Pasta> pastas = new List<Pasta>();

@@ -79,8 +79,11 @@ public class InterfaceArquivosFirmware : IDisposable
                         {
                             if (endereco < flash_arquivofsw.Length)
                                 flash_arquivofsw[endereco] = registro[4 + i];
-                            else if (endereco >= 0x300000 && endereco < 0x300000 + flash_cfgbits.Length)
-                                flash_cfgbits[endereco - 0x300000] = registro[4 + i];
+                            else if (endereco >= 0x300000)
+                            {
+                                if (endereco < 0x300000 + flash_cfgbits.Length)
+                                    flash_cfgbits[endereco - 0x300000] = registro[4 + i];
+                            }
                             else
                                 return false;
                         }

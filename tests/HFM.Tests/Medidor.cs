@@ -5,6 +5,9 @@ using System.Threading;
 using GALROVEX;
 using Xunit;
 
+// Os controles do Windows Forms e os timers estáticos não se dão bem com testes em paralelo.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Serial, Modbus, Dados e Atualizacao_SW_Emb criados uma só vez e ligados como a janela
 /// principal os liga (os timers de Modbus e Atualizacao_SW_Emb são estáticos), mais o simulador
