@@ -367,6 +367,8 @@ public class FormPrincipal : Form
         // "Salvar" passa a gravar direto no arquivo aberto
         exportacao.arquivo = importacao.arquivo;
         exportacao.nome_arquivo_anteriormente_salvo = importacao.arquivo;
+        // a leitura apaga os dados atuais: a árvore e o gráfico deles saem antes
+        NaTela(LimpaArvoreMedicoes);
     }
 
     private void Importacao_EventoAtualizaBarraStatus_arquivoFHF()
