@@ -216,13 +216,16 @@ public partial class Modbus
         portaSerial.Fechar();
     }
 
+    // Na atualização, a máquina de estados dela espera a identificação (estado 14): o controle
+    // volta a ela como no excesso de time outs.
     private void FalhaPortaSerial()
     {
-        DesligaTimeOut();
-        estado = 0;
-        estado_anterior = 0;
-        DisparaEventoProgressBar(false, 0);
+        bool atualizacao_espera_identificacao = modo_bootloader && estado_anterior == 14;
+        avisos_modbus = "Porta serial em uso ou inexistente!";
+        ErroTransferencia();
         MessageBox.Show("Porta serial em uso ou inexistente! Verifique se algum outro programa não está usando a porta serial", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+        if (atualizacao_espera_identificacao)
+            DisparaEventoRodaMaquinaEstadosAtualizacaoSwEmbBootloader();
     }
 
     private bool TransferenciaCancelada()
