@@ -808,6 +808,7 @@ public class FormPrincipal : Form
     {
         if (dados.Verifica_Se_Dados_salvos())
         {
+            dados.dados_nao_salvos = false;
             serial.nome_porta = comboPorta.Text;
             modbus.DownloadTodasMedicoes();
         }
