@@ -179,14 +179,15 @@ public class ExportacaoDados : IDisposable
         {
             texto_barra_status_3 = 0;
             DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
-            // This also overwrites the field arquivo, so after a cancel the field holds
-            // "CANCELADO".
+            // This also overwrites the field arquivo; a cancel or a failed write puts the last
+            // saved name back, so a later direct save still writes there.
             arquivo = DisparaEventoAbreSaveDialogFHF();
             salvardireto = false;
         }
 
         if (arquivo == "CANCELADO")
         {
+            arquivo = nome_arquivo_anteriormente_salvo;
             texto_barra_status_4 = "Procedimento cancelado por usuário";
             DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
             return false;
@@ -196,7 +197,7 @@ public class ExportacaoDados : IDisposable
             System.Windows.Forms.MessageBox.Show("ERRO 077: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
 
             // limpa status de exportacao //
-            arquivo = "CANCELADO";
+            arquivo = nome_arquivo_anteriormente_salvo;
             // On a write failure, arquivo_anteriormente_salvo and nome_arquivo_anteriormente_salvo
             // keep their earlier values.
             this.texto_barra_status_4 = "Erro ao salvar. Não foi possivel salvar o arquivo especificado";

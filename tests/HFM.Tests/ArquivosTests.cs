@@ -68,6 +68,22 @@ public class ArquivosTests
     }
 
     [Fact]
+    public void SalvarDepoisDeSalvarComoCanceladoGravaNoMesmoArquivo()
+    {
+        ExportacaoDados exportacao = Exportacao(DuasPastas());
+        string arquivo = Medidor.Temporario("salvar.fhf");
+        string escolhido = arquivo;
+        exportacao.EventoSaveDialogFHF += () => { if (escolhido != null) exportacao.arquivo = escolhido; };
+        Assert.True(exportacao.SalvaArquivosFHF(false));
+        escolhido = null;
+        Assert.False(exportacao.SalvaArquivosFHF(false));
+        File.Delete(arquivo);
+
+        Assert.True(exportacao.SalvaArquivosFHF(true));
+        Assert.True(File.Exists(arquivo));
+    }
+
+    [Fact]
     public void ArquivoFHFCortadoNaoAbre()
     {
         Dados dados = DuasPastas();
