@@ -722,6 +722,8 @@ public class Atualizacao_SW_Emb : IDisposable
                         mensagem = "Falha na comunicação - não houve resposta";
                         break;
                 }
+                // Cleared once shown, so a later failure does not repeat this message.
+                status_compatibilidade = 0;
 
                 MessageBox.Show(mensagem, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 // The dialog shows the detailed message. The screen text always shows this generic
@@ -1168,6 +1170,8 @@ public class Atualizacao_SW_Emb : IDisposable
                 // The finally block makes sure interfaceArquivosFirmware is disposed even if this
                 // call throws.
                 this.TimerPreventForCollect();
+                TimerEspera.Elapsed -= new ElapsedEventHandler(OnTimerEvent);
+                TimerTimeOut.Elapsed -= new ElapsedEventHandler(OnTimeOutEvent);
             }
             finally
             {

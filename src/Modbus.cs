@@ -120,6 +120,8 @@ public partial class Modbus : IDisposable
 
     private void LiberaRecursos()
     {
+        TimerEspera.Elapsed -= new ElapsedEventHandler(OnTimerEvent);
+        TimerTimeOut.Elapsed -= new ElapsedEventHandler(OnTimeOutEvent);
     }
 
     protected virtual void Dispose(bool disposing)

@@ -144,6 +144,12 @@ namespace GALROVEX
         // Releases the resources used by the Serial.
         protected virtual void Dispose(bool e)
         {
+            if (e)
+            {
+                TimerSerial.Elapsed -= new ElapsedEventHandler(OnTimerEvent);
+                Fechar();
+                serialPort1.Dispose();
+            }
         }
 
         #region IDisposable Members

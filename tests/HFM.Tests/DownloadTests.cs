@@ -97,4 +97,20 @@ public class DownloadTests
         Assert.StartsWith("ERRO 002", medidor.modbus.avisos_modbus);
         Assert.Equal(0, medidor.modbus.estado);
     }
+
+    [Fact]
+    public void ModbusLiberadoNaoRodaMaisComOsTimers()
+    {
+        // Os timers são estáticos: um Modbus liberado não pode mais rodar quando eles disparam.
+        Modbus liberado = new Modbus();
+        liberado.InicializacaoModbus(medidor.serial, new Dados());
+        liberado.Dispose();
+        liberado.estado = 13;
+        Modbus.TimerEspera.Interval = 10;
+        Modbus.TimerEspera.Enabled = true;
+        Thread.Sleep(500);
+
+        Assert.Equal("", liberado.avisos_modbus);
+        Assert.Equal(13, liberado.estado);
+    }
 }
