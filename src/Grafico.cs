@@ -119,7 +119,7 @@ public class Grafico : IDisposable
         {
             largura_minima_grafico = 500;
         }
-        if (splitContainer2.Panel2.Height > 470)
+        if (splitContainer2.Panel2.Height > 470 + 35)
         {
             // Above the 470 minimum, the panel is 35 pixels shorter than Panel2.
             altura_minima_grafico = (uint)(splitContainer2.Panel2.Height - 35);
@@ -167,6 +167,7 @@ public class Grafico : IDisposable
 		Size size6 = panel1.Size;
 		altura_grafico = size6.Height;
 		grafico1.FillRectangle(fundo, x, y, largura_grafico, altura_grafico);
+		fundo.Dispose();
 		if (medicao_selecionada)
 		{
 			DisparaEventoAtualizaWidthSplit2Panel2();
@@ -469,6 +470,7 @@ public class Grafico : IDisposable
                     // The grey box reaches 7 pixels past each side of the bar. It spans from 0.1h
                     // + 1 down over 0.85h, below the x axis.
                     grafico1.FillRectangle(solidBrush2, (float)(x - 7), (float)(height_final / 10d + 1), (float)(width + 14), (float)(8 * height_final / 10 + 0.05 * height_final));
+                    solidBrush2.Dispose();
                 }
                 //Paint bar in graph with correct color, zoom and offset
                 grafico1.FillRectangle(solidBrush1, x, y, width, height);
@@ -548,6 +550,12 @@ public class Grafico : IDisposable
 				grafico1.DrawString(string_valor_media, font1, solidBrush1, pointF1, stringFormat2);
 			}
 		}
+		solidBrush1.Dispose();
+		font1.Dispose();
+		font2.Dispose();
+		font3.Dispose();
+		stringFormat1.Dispose();
+		stringFormat2.Dispose();
 	}
 
 	public void Desenha_eixos(float width_final, float height_final)
@@ -899,7 +907,8 @@ public class Grafico : IDisposable
 			{
 				grafico1 = grafico_imagem;
 				exportacao_selecionada = true;
-				grafico1.FillRectangle(new SolidBrush(cor_fundo), 0, 0, largura, altura);
+				using (SolidBrush fundo = new SolidBrush(cor_fundo))
+					grafico1.FillRectangle(fundo, 0, 0, largura, altura);
 				if (medicao_selecionada)
 				{
 					Desenha_barras_grafico(largura, altura);

@@ -221,7 +221,7 @@ public class InterfaceArquivosExp : IDisposable {
         valor_esf1 = a * 3 * e / 2 * valor_esf2;
         double valor_Rn4 = a * 15 * e * e / 16 * (1 - e + ((3 * e * e / 4) * (1 - e)));
         double valor_Rn3 = a * 35 * e * e * e / 48 * (1 - e + 11 * e * e / 16);
-        double valor_Rn2 = a * 315 * e * e * e * e / 51 * (1 - e);
+        double valor_Rn2 = a * 315 * e * e * e * e / 512 * (1 - e);
         double valor_Rn1 = valor_esf5 * latVal - valor_esf1 * Math.Sin(2.0 * latVal) + valor_Rn4 *
         Math.Sin(4.0 * latVal) - valor_Rn3 * Math.Sin(6.0 * latVal) + valor_Rn2 * Math.Sin(8.0 * latVal);
         double valor_Rn = valor_Rn1 * k0;
