@@ -143,10 +143,10 @@ public partial class Modbus : IDisposable
     /// <summary>
     /// Associa a porta serial e os dados ao objeto modbus
     /// </summary>
-    public void InicializacaoModbus(Serial portaSerial2, Dados dados2)
+    public void InicializacaoModbus(Serial porta, Dados dados)
     {
-        portaSerial = portaSerial2;
-        dados1 = dados2;
+        portaSerial = porta;
+        dados1 = dados;
     }
 
     #endregion
@@ -179,8 +179,7 @@ public partial class Modbus : IDisposable
                 break;
         }
         // Always returns 0 whatever the command.
-        byte comando_executado = 0;
-        return comando_executado;
+        return 0;
     }
     #endregion
 
@@ -202,7 +201,7 @@ public partial class Modbus : IDisposable
         MaquinaEstados();
     }
 
-    public void OnTimerEvent(Object e, ElapsedEventArgs s)
+    public void OnTimerEvent(Object sender, ElapsedEventArgs e)
     {
         // Disabled before anything else, so despite AutoReset it fires only once each time it is
         // enabled.
@@ -215,7 +214,7 @@ public partial class Modbus : IDisposable
     /// Each timeout resets the serial state first, so a partial reply is not mixed with the resent
     /// request.
     /// </summary>
-    public void OnTimeOutEvent(Object e, ElapsedEventArgs s)
+    public void OnTimeOutEvent(Object sender, ElapsedEventArgs e)
     {
         TimerTimeOut.Enabled = false; //desabilita o timer
 
@@ -255,15 +254,13 @@ public partial class Modbus : IDisposable
     private UInt32 InverteOrdem2Bytes(UInt32 valor)
     {
         UInt32 valor_16bits;
-        UInt32 retorno;
 
         // Swaps the two low bytes and drops anything above bit 15, e.g. 0x1234 gives 0x3412 and
         // 0xAB1234 gives 0x3412.
         valor_16bits = (byte)(valor >> 8); //byte baixo
         valor_16bits = valor_16bits + ((valor & 0x0ff) * 256); //byte alto
 
-        retorno = valor_16bits;
-        return retorno;
+        return valor_16bits;
     }
 
     private UInt32 LeEnderecoMedicao()
@@ -278,37 +275,33 @@ public partial class Modbus : IDisposable
         // Bit 16 is bit 0 of the register's original high byte, which becomes the low byte after
         // the swap. E.g. registers 0x3412 and 0x0100 give 0x11234.
         valor = ByteBaixo(InverteOrdem2Bytes(Serial.registradores_modbus[1]));
-        valor &= (byte)0x01;
-        endereco = endereco + (uint)valor * (uint)0x10000;
+        valor &= 0x01;
+        endereco = endereco + (uint)valor * 0x10000;
 
         return endereco;
     }
 
     private byte ByteAlto(uint registrador)
     {
-        byte valor1 = (byte)(registrador >> 8);
-        return valor1;
+        return (byte)(registrador >> 8);
     }
 
     private SByte ByteAltoSigned(uint registrador)
     {
         // The shift is done on Int32 so the sign is kept. E.g. 0xFF80 gives -1, while ByteAlto
         // would give 255.
-        SByte valor1 = (SByte)((Int32)registrador >> 8);
-        return valor1;
+        return (SByte)((Int32)registrador >> 8);
     }
 
     private byte ByteBaixo(uint registrador)
     {
-        byte valor2 = (byte)(registrador & 0x00ff);
-        return valor2;
+        return (byte)(registrador & 0x00ff);
     }
 
     private SByte ByteBaixoSigned(uint registrador)
     {
         // Wraps in the default unchecked context, so 0x0080 gives -128.
-        SByte valor2 = (SByte)((Int32)registrador & 0x00ff);
-        return valor2;
+        return (SByte)((Int32)registrador & 0x00ff);
     }
 
 #region EVENTOS NOTIFICACOES PARA A INTERFACE GRAFICA
@@ -320,7 +313,7 @@ public partial class Modbus : IDisposable
     {
         retry = false;
         TimerTimeOut.AutoReset = false;
-        TimerTimeOut.Interval = (double)2000;
+        TimerTimeOut.Interval = 2000;
         TimerTimeOut.Enabled = true;
     }
 

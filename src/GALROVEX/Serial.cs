@@ -39,8 +39,7 @@ namespace GALROVEX
         {
             // Copying the delegate to a local means a subscriber leaving between the null check
             // and the call cannot cause a call on null.
-            _EventHandler_RecepcaoComandoBootloader handler = null;
-            handler = this.Evento;
+            _EventHandler_RecepcaoComandoBootloader handler = this.Evento;
             if (handler != null)
             {
                 handler();
@@ -51,8 +50,7 @@ namespace GALROVEX
         public event _EventHandler_RecepcaoComandoModbus EventoModbus;      // (implementação abaixo)
         protected void raise_EventoModbus()	
         {
-            _EventHandler_RecepcaoComandoModbus handler = null;
-            handler = this.EventoModbus;
+            _EventHandler_RecepcaoComandoModbus handler = this.EventoModbus;
             if (handler != null)
             {
                 handler();
@@ -63,8 +61,7 @@ namespace GALROVEX
         public event _EventHandler_RecepcaoByteSerial EventoByteRx;
         protected void raise_EventoByteRx()
         {
-            _EventHandler_RecepcaoByteSerial handler = null;
-            handler = this.EventoByteRx;
+            _EventHandler_RecepcaoByteSerial handler = this.EventoByteRx;
             if (handler != null)
             {
                 handler();
@@ -75,8 +72,7 @@ namespace GALROVEX
         public event _EventHandler_TransmissaoByteSerial EventoByteTx;
         protected void raise_EventoByteTx()
         {
-            _EventHandler_TransmissaoByteSerial handler = null;
-            handler = this.EventoByteTx;
+            _EventHandler_TransmissaoByteSerial handler = this.EventoByteTx;
             if (handler != null)
             {
                 handler();
@@ -142,9 +138,9 @@ namespace GALROVEX
         }
 
         // Releases the resources used by the Serial.
-        protected virtual void Dispose(bool e)
+        protected virtual void Dispose(bool disposing)
         {
-            if (e)
+            if (disposing)
             {
                 TimerSerial.Elapsed -= new ElapsedEventHandler(OnTimerEvent);
                 Fechar();
@@ -171,8 +167,7 @@ namespace GALROVEX
         private byte LeByte()
         {
             // ReadByte blocks until a byte arrives or the port's ReadTimeout expires.
-            byte valor_byte = (byte)serialPort1.ReadByte();
-            return valor_byte;
+            return (byte)serialPort1.ReadByte();
         }
 
         private bool ByteDisponivel()
@@ -198,21 +193,19 @@ namespace GALROVEX
         private byte CalculaByteChecksum(int total_bytes, byte[] buffer)
         {
             int indice_buffer_checksum;
-            uint c;
+            uint soma;
 
-            c = 0;
+            soma = 0;
 
             // Sums the first total_bytes entries, which must not exceed buffer.Length; zero or
             // negative total_bytes yields checksum 0.
             for (indice_buffer_checksum = 0; indice_buffer_checksum < total_bytes; indice_buffer_checksum++)
             {
-                c = c + (byte)buffer[indice_buffer_checksum];
+                soma = soma + buffer[indice_buffer_checksum];
             }
 
             // Keeps only the low byte of the sum, e.g. bytes 0xFF and 0x02 sum to 257, giving 1.
-            byte checksum = (byte)(c % 256);
-
-            return checksum;
+            return (byte)(soma % 256);
         }
 
         // Função executada quando o programa é fechado.
@@ -221,7 +214,7 @@ namespace GALROVEX
             e.ToString();
         }
 
-        private void OnTimerEvent(Object e, ElapsedEventArgs s)
+        private void OnTimerEvent(Object sender, ElapsedEventArgs e)
         {
             // Elapsed runs on a thread-pool thread; this handler only stops the timer and raises
             // the static estouro_timer flag.
