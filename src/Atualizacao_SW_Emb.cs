@@ -90,10 +90,10 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
     //------------------------------------------- INICIALIZA
-    public void InicializacaoSWEmbarcado(Serial portaSerial3, Modbus modbus2)
+    public void InicializacaoSWEmbarcado(Serial porta, Modbus modbus)
     {
-        portaSerial = portaSerial3;
-        modbus1 = modbus2;
+        portaSerial = porta;
+        modbus1 = modbus;
         TimerEspera.Elapsed += new ElapsedEventHandler(OnTimerEvent);
         TimerTimeOut.Elapsed += new ElapsedEventHandler(OnTimeOutEvent);
     }
@@ -104,14 +104,13 @@ public class Atualizacao_SW_Emb : IDisposable
     {
         //declaracao de variaveis visiveiis somente neste metodo
 
-        int equipamento1 = 0;
-        int equipamento2 = 0;
-        int y1, z1, z2, z3, z4, z5;
+        int codigo_equipamento_arquivo = 0;
+        int indice_byte;
 
 
 
         string mensagem = null;
-        NumberFormatInfo nfi1 = null;
+        NumberFormatInfo formato_versao = null;
 
         // Apart from 0, 15, 16 and 14, each state first disarms the timeout, then checks the reply
         // to the command the previous state sent. On success it sends the next command and re-arms
@@ -138,7 +137,7 @@ public class Atualizacao_SW_Emb : IDisposable
 
 
                     // Byte 2 must be 3. This is the same rule state 16 applies to
-                    // variavel_leitura_5 before the bootloader is entered.
+                    // tipo_equipamento before the bootloader is entered.
                     if (Serial.versao_sw_carga[2] != 3)
                     {
                         portaSerial.Fechar();
@@ -159,12 +158,12 @@ public class Atualizacao_SW_Emb : IDisposable
                     // exactly, trailing spaces included. Any other name leaves 0 as the expected
                     // device code.
                     if (interfaceArquivosFirmware.equipamento == "HFM2010     ")
-                        equipamento1 = 1;
+                        codigo_equipamento_arquivo = 1;
                     else if (interfaceArquivosFirmware.equipamento == "HFM2030     ")
-                        equipamento1 = 2;
+                        codigo_equipamento_arquivo = 2;
 
 
-                    if ((int)Serial.versao_sw_carga[3] != equipamento1)
+                    if ((int)Serial.versao_sw_carga[3] != codigo_equipamento_arquivo)
                     {
                         portaSerial.Fechar();
                         status_compatibilidade = 2;
@@ -177,10 +176,10 @@ public class Atualizacao_SW_Emb : IDisposable
                         break;
                     }
 
-                    nfi1 = new NumberFormatInfo();
-                    nfi1.CurrencyDecimalDigits = 2;
-                    nfi1.CurrencyDecimalSeparator = ".";
-                    nfi1.CurrencyGroupSeparator = "";
+                    formato_versao = new NumberFormatInfo();
+                    formato_versao.CurrencyDecimalDigits = 2;
+                    formato_versao.CurrencyDecimalSeparator = ".";
+                    formato_versao.CurrencyGroupSeparator = "";
 
 
                     // Hundredths: bytes 2 and 7 give 207, which becomes 2.07 and is shown as
@@ -188,9 +187,9 @@ public class Atualizacao_SW_Emb : IDisposable
                     // hundredths value.
                     versao_teste = (uint)(Serial.versao_sw_carga[0] * 100 + Serial.versao_sw_carga[1]);
 
-                    versao_sw_teste = (float)((double)versao_teste / 100.0);
+                    versao_sw_teste = (float)(versao_teste / 100.0);
 
-                    versao_bootloader = versao_sw_teste.ToString("N", nfi1);
+                    versao_bootloader = versao_sw_teste.ToString("N", formato_versao);
 
                     // Only a warning. The update goes on.
                     if (versao_sw_teste < 1.0)
@@ -297,8 +296,8 @@ public class Atualizacao_SW_Emb : IDisposable
                     }
                     // Block n covers bytes n*256 to n*256+255. For block 119 that is 30464 to
                     // 30719.
-                    for (y1 = 0; y1 < 256; y1++)
-                        Serial.bloco_flash_a_escrever[y1] = nova_flash[num_bloco * 256 + y1];
+                    for (indice_byte = 0; indice_byte < 256; indice_byte++)
+                        Serial.bloco_flash_a_escrever[indice_byte] = nova_flash[num_bloco * 256 + indice_byte];
 
 
 
@@ -425,8 +424,8 @@ public class Atualizacao_SW_Emb : IDisposable
                     estado_percentual_atualizacao_firmware++;
 
                     // Stores the block that was requested before num_bloco is incremented below.
-                    for (z1 = 0; z1 < 256; z1++)
-                        flash_lida[num_bloco * 256 + z1] = Serial.bloco_flash_lido[z1];
+                    for (indice_byte = 0; indice_byte < 256; indice_byte++)
+                        flash_lida[num_bloco * 256 + indice_byte] = Serial.bloco_flash_lido[indice_byte];
 
                     if (portaSerial.EnviaComandoBootloader(1) == 1)
                     {
@@ -470,17 +469,17 @@ public class Atualizacao_SW_Emb : IDisposable
                 {
                     estado_percentual_atualizacao_firmware++;
 
-                    for (z2 = 0; z2 < 256; z2++)
-                        flash_lida[z2 + 30464] = Serial.bloco_flash_lido[z2];
+                    for (indice_byte = 0; indice_byte < 256; indice_byte++)
+                        flash_lida[indice_byte + 30464] = Serial.bloco_flash_lido[indice_byte];
 
                     // Starts true and is cleared at the first byte that differs. The break only
                     // leaves the comparison loop, not the case.
                     firmware_verificado = true;
 
                     //checa se novo firmware gravado bate com o original
-                    for (z3 = 0; z3 < 30720; z3++)
+                    for (indice_byte = 0; indice_byte < 30720; indice_byte++)
                     {
-                        if (nova_flash[z3] != flash_lida[z3])
+                        if (nova_flash[indice_byte] != flash_lida[indice_byte])
                         {
                             firmware_verificado = false;
                             break;
@@ -628,8 +627,8 @@ public class Atualizacao_SW_Emb : IDisposable
                     // resumes at state 11 and ends up back here, so all 120 blocks are sent again.
                     num_bloco = 0;
 
-                    for (z5 = 0; z5 < 256; z5++)
-                        Serial.bloco_flash_a_escrever[z5] = nova_flash[num_bloco * 256 + z5];
+                    for (indice_byte = 0; indice_byte < 256; indice_byte++)
+                        Serial.bloco_flash_a_escrever[indice_byte] = nova_flash[num_bloco * 256 + indice_byte];
 
                     if (portaSerial.EnviaComandoBootloader(3) == 1)
                     {
@@ -763,7 +762,7 @@ public class Atualizacao_SW_Emb : IDisposable
                     if (!interfaceArquivosFirmware.AbreArquivoFSW(arquivo))
                     {
                         estado = 0;
-                        MessageBox.Show("ERRO 074: Arquivo " + "fsw" + " inexistente, inválido ou impossível acessá-lo.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        MessageBox.Show("ERRO 074: Arquivo fsw inexistente, inválido ou impossível acessá-lo.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         avisos_atualizacao_firmware = "Falha na atualização de software.";
                         ErroAtualizacao();
                         break;
@@ -771,8 +770,8 @@ public class Atualizacao_SW_Emb : IDisposable
                     else
                     {
                         // The file's image array must hold at least 30720 bytes.
-                        for (z4 = 0; z4 < 30720; z4++)
-                            nova_flash[z4] = InterfaceArquivosFirmware.flash_arquivofirmware[z4];
+                        for (indice_byte = 0; indice_byte < 30720; indice_byte++)
+                            nova_flash[indice_byte] = InterfaceArquivosFirmware.flash_arquivofirmware[indice_byte];
                     }
 
                     // estado_anterior is set to 15 as well. Both values make the guard in case 15
@@ -800,7 +799,7 @@ public class Atualizacao_SW_Emb : IDisposable
                 estado_percentual_atualizacao_firmware = 0;
                 avisos_atualizacao_firmware = "Verificando compatibilidades...";
 
-                if (modbus1.dados1.variavel_leitura_5 != 3)
+                if (modbus1.dados1.tipo_equipamento != 3)
                 {
                     portaSerial.Fechar();
                     status_compatibilidade = 1;
@@ -814,14 +813,14 @@ public class Atualizacao_SW_Emb : IDisposable
 
 
                 if (interfaceArquivosFirmware.equipamento == "HFM2010     ")
-                    equipamento2 = 1;
+                    codigo_equipamento_arquivo = 1;
                 else if (interfaceArquivosFirmware.equipamento == "HFM2030     ")
-                    equipamento2 = 2;
+                    codigo_equipamento_arquivo = 2;
 
 
                 // The device code must equal 1 or 2 as derived from the file's equipment name
                 // above.
-                if ((int)modbus1.dados1.variavel_leitura_6 != equipamento2)
+                if ((int)modbus1.dados1.modelo_equipamento != codigo_equipamento_arquivo)
                 {
                     portaSerial.Fechar();
                     estado = 12;
@@ -1002,15 +1001,15 @@ public class Atualizacao_SW_Emb : IDisposable
         }
     }
 
-    public event _EventHandler_AbreOpenDialog1 EventoOpenDialog1;
+    public event _EventHandler_AbreOpenDialogFSW EventoOpenDialogFSW;
     //string
-    public string DisparaEventoAbreOpenDialog1()
+    public string DisparaEventoAbreOpenDialogFSW()
     {
         // This value is returned if there is no handler or if the handler does not overwrite
         // arquivo_Firmware.
         arquivo_Firmware = "CANCELADO";
 
-        _EventHandler_AbreOpenDialog1 handler = EventoOpenDialog1;
+        _EventHandler_AbreOpenDialogFSW handler = EventoOpenDialogFSW;
 
         if (handler != null)
         {
@@ -1021,7 +1020,7 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
     // 'This method Occurs when the specified system timer interval has elapsed.
-    private void OnTimerEvent(Object e, ElapsedEventArgs s)
+    private void OnTimerEvent(Object sender, ElapsedEventArgs e)
     {
         //desabilita a TimerEspera
         TimerEspera.Enabled = false;
@@ -1033,7 +1032,7 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
     // 'This method Occurs when the specified system timer interval has elapsed.
-    private void OnTimeOutEvent(Object e, System.Timers.ElapsedEventArgs s)
+    private void OnTimeOutEvent(Object sender, System.Timers.ElapsedEventArgs e)
     {
         //desabilita a TimerTimeOut
         TimerTimeOut.Enabled = false;

@@ -39,8 +39,8 @@ public class Dados
     public bool dados_nao_salvos;
 
     //identificacao do equipamento
-    public uint variavel_leitura_5;     // tipo (3 = esta família)
-    public uint variavel_leitura_6;     // 1 = HFM2010, 2 = HFM2030
+    public uint tipo_equipamento;       // 3 = esta família
+    public uint modelo_equipamento;     // 1 = HFM2010, 2 = HFM2030
     public uint versao_bootloader;      // centésimos: 207 = 2.07
     public uint versao_sw_embarcado;    // centésimos
     public uint numero_serie;

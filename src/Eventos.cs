@@ -23,7 +23,7 @@ public delegate void _EventHandler_FimAtualizacao();
 public delegate void _EventHandler_AtualizacaoMensagem_transferencia_SWEmbarcado(string texto);
 public delegate void _EventHandler_LabelVersaoBootloader(string texto);
 public delegate void _EventHandler_LabelVersaoSWPrincipal(string texto);
-public delegate void _EventHandler_AbreOpenDialog1();
+public delegate void _EventHandler_AbreOpenDialogFSW();
 public delegate void _EventHandler_AtualizaBarraStatusSWEmbarcado(string texto);
 
 // ExportacaoDados

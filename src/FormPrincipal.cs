@@ -254,7 +254,7 @@ public class FormPrincipal : Form
         atualizacao.EventoAtualizaBarraStatusSWEmbarcado += texto => NaTela(delegate { labelStatus.Text = texto; });
         atualizacao.EventoLabelVersaoBootloader += texto => NaTela(delegate { labelVersaoBootloader.Text = texto == "" ? "" : "Software de carga: " + texto; });
         atualizacao.EventoLabelVersaoSWPrincipal += texto => NaTela(delegate { labelVersaoSWPrincipal.Text = texto == "" ? "" : "Software principal: " + texto; });
-        atualizacao.EventoOpenDialog1 += Atualizacao_EventoOpenDialog1;
+        atualizacao.EventoOpenDialogFSW += Atualizacao_EventoOpenDialogFSW;
 
         // Exportação (salvar FHF, CSV, TXT e gráfico)
         exportacao.EventoSaveDialogFHF += Exportacao_EventoSaveDialogFHF;
@@ -412,7 +412,7 @@ public class FormPrincipal : Form
 
     #region DIALOGOS
 
-    private void Atualizacao_EventoOpenDialog1()
+    private void Atualizacao_EventoOpenDialogFSW()
     {
         NaTelaEsperando(delegate
         {
@@ -822,7 +822,7 @@ public class FormPrincipal : Form
     private void MenuAtualizarSW_Click(object sender, EventArgs e)
     {
         serial.nome_porta = comboPorta.Text;
-        string arquivo_fsw = atualizacao.DisparaEventoAbreOpenDialog1();
+        string arquivo_fsw = atualizacao.DisparaEventoAbreOpenDialogFSW();
         if (arquivo_fsw != "CANCELADO")
             atualizacao.OnEventoIniciaUpdate(arquivo_fsw);
     }

@@ -45,8 +45,8 @@ public partial class Modbus
                 DesligaTimeOut();
                 if (!RespostaValida()) break;
 
-                dados1.variavel_leitura_5 = ByteAlto(Serial.registradores_modbus[0]);
-                dados1.variavel_leitura_6 = ByteBaixo(Serial.registradores_modbus[0]);
+                dados1.tipo_equipamento = ByteAlto(Serial.registradores_modbus[0]);
+                dados1.modelo_equipamento = ByteBaixo(Serial.registradores_modbus[0]);
                 dados1.versao_bootloader = InverteOrdem2Bytes(Serial.registradores_modbus[1]);
                 dados1.versao_sw_embarcado = InverteOrdem2Bytes(Serial.registradores_modbus[2]);
                 dados1.numero_serie = InverteOrdem2Bytes(Serial.registradores_modbus[3]);
