@@ -31,21 +31,18 @@ public delegate void _EventHandler_AbreSaveDialogCSV();
 public delegate void _EventHandler_AbreSaveDialogTXT();
 public delegate void _EventHandler_AbreSaveDialogFHF();
 public delegate void _EventHandler_AbreSaveDialogGrafico();
-public delegate void _EventHandler_NomeArquivo2(string arquivo);
+public delegate void _EventHandler_NomeArquivo(string arquivo);
 public delegate void _EventHandler_AtualizaBarraStatusExportação(int tipo_exportacao);
-public delegate void _EventHandler_AtualizaBarraStatusExportação1(string texto);
+public delegate void _EventHandler_AtualizaTextoBarraStatusExportação(string texto);
 public delegate void _EventHandler_SalvaPathsArquivosRecentes();
 
 // ImportacaoDados
 public delegate void _EventHandler_AbreOpenDialogFHF_Abrir();
-public delegate void _EventHandler_NomeArquivo1(string arquivo);
 public delegate void _EventHandler_AtualizaTreeView();
-public delegate void _EventHandler_LimpaArvoreMedicoes1();
 public delegate void _EventHandler_DesabilitaFuncionalidadesPrecisamArquivoAberto();
 public delegate void _EventHandler_TrocaNomeArquivaExportacao();
 public delegate void _EventHandler_AtualizaBarraStatus_arquivoFHF();
 public delegate void _EventHandler_AtualizaFlagArquivoAbertoSalvo();
-public delegate void _EventHandler_SalvaPathsArquivosRecentes1();
 
 // Grafico
 public delegate void _EventHandler_EventoAtualizaValorScrollBar();

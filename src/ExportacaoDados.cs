@@ -26,7 +26,7 @@ public class ExportacaoDados : IDisposable
 	/// Export-type code sent to the status bar: 0 for a native save, 1 for data or comments, 2 for
 	/// the chart.
 	/// </summary>
-	public     int                 texto_barra_status_3;
+	public     int                 tipo_exportacao;
 	public     string              texto_barra_status_4;
 
 
@@ -34,9 +34,9 @@ public class ExportacaoDados : IDisposable
     public event _EventHandler_AbreSaveDialogTXT   EventoSaveDialogTXT;
     public event _EventHandler_AbreSaveDialogFHF   EventoSaveDialogFHF;
     public event _EventHandler_AbreSaveDialogGrafico   EventoSaveDialogGrafico;
-    public event _EventHandler_NomeArquivo2        EventoAtualizaNomeArquivo;
+    public event _EventHandler_NomeArquivo        EventoAtualizaNomeArquivo;
     public event _EventHandler_AtualizaBarraStatusExportação EventoAtualizaBarraStatusExportação;
-    public event _EventHandler_AtualizaBarraStatusExportação1 EventoAtualizaBarraStatusExportação1;
+    public event _EventHandler_AtualizaTextoBarraStatusExportação EventoAtualizaTextoBarraStatusExportação;
     public event _EventHandler_SalvaPathsArquivosRecentes    EventoSalvaPathsArquivosRecentes;
     public ExportacaoDados() { }// ExportacaoDados
 
@@ -53,15 +53,15 @@ public class ExportacaoDados : IDisposable
 
         // atualiza barra de status
 
-        texto_barra_status_3 = 1;
-        DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+        tipo_exportacao = 1;
+        DisparaEventoAtualizaBarraStatusExportação(tipo_exportacao);
 
         caminho_arquivo = DisparaEventoAbreSaveDialogCSV();
 
         if (caminho_arquivo == "CANCELADO")
         {
             texto_barra_status_4 = "Exportação de dados cancelada";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return;
         }
 
@@ -73,7 +73,7 @@ public class ExportacaoDados : IDisposable
           System.Windows.Forms.MessageBox.Show("ERRO 080: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
 
             texto_barra_status_4 = "Erro ao exportar dados";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return;
         }
     } // exportaarquivoscsv
@@ -87,9 +87,8 @@ public class ExportacaoDados : IDisposable
     /// </summary>
     protected void raise_EventoSaveDialogCSV()
     {
-        _EventHandler_AbreSaveDialogCSV eventHandler = null;
-        eventHandler = EventoSaveDialogCSV;
-        if (!(eventHandler == null))
+        _EventHandler_AbreSaveDialogCSV eventHandler = EventoSaveDialogCSV;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -110,38 +109,36 @@ public class ExportacaoDados : IDisposable
 
     public void ExportaComentariosTXT()
     {
-        string pdg_file_path = null;
+        string caminho_arquivo = null;
 
         // atualiza barra de status
 
-        texto_barra_status_3 = 1;
-        DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+        tipo_exportacao = 1;
+        DisparaEventoAtualizaBarraStatusExportação(tipo_exportacao);
 
         // string.Copy throws if a handler leaves arquivo_txt null.
-        pdg_file_path = string.Copy(DisparaEventoAbreSaveDialogTXT());
-        if (pdg_file_path == "CANCELADO")
+        caminho_arquivo = string.Copy(DisparaEventoAbreSaveDialogTXT());
+        if (caminho_arquivo == "CANCELADO")
         {
             texto_barra_status_4 = "Exportação de dados cancelada";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return;
         }
 
         // A failed comment export only updates the status bar. No message box is shown, unlike the
         // other exports.
-        if (!(this.interfaceArquivosExp.EscreveArquivoTXT(pdg_file_path)))
+        if (!(this.interfaceArquivosExp.EscreveArquivoTXT(caminho_arquivo)))
         {
             texto_barra_status_4 = "Erro ao exportar dados";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return;
         }
-        return;
     } // exportacomentariost
 
     protected void raise_EventoSaveDialogTXT()
     {
-        _EventHandler_AbreSaveDialogTXT eventHandler = null;
-        eventHandler = EventoSaveDialogTXT;
-        if (!(eventHandler == null))
+        _EventHandler_AbreSaveDialogTXT eventHandler = EventoSaveDialogTXT;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -169,16 +166,16 @@ public class ExportacaoDados : IDisposable
             // current arquivo is written with salvardireto still true.
             if (arquivo == nome_arquivo_anteriormente_salvo)
             {
-                texto_barra_status_3 = 0;
-                DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+                tipo_exportacao = 0;
+                DisparaEventoAtualizaBarraStatusExportação(tipo_exportacao);
                 arquivo = nome_arquivo_anteriormente_salvo;
                 salvardireto = true;
             }
         }
         else
         {
-            texto_barra_status_3 = 0;
-            DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+            tipo_exportacao = 0;
+            DisparaEventoAtualizaBarraStatusExportação(tipo_exportacao);
             // This also overwrites the field arquivo; a cancel or a failed write puts the last
             // saved name back, so a later direct save still writes there.
             arquivo = DisparaEventoAbreSaveDialogFHF();
@@ -189,7 +186,7 @@ public class ExportacaoDados : IDisposable
         {
             arquivo = nome_arquivo_anteriormente_salvo;
             texto_barra_status_4 = "Procedimento cancelado por usuário";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return false;
         }
         else if (!(this.interfaceArquivosExp.EscreveArquivoFHF(this.arquivo, salvardireto ) ))
@@ -201,7 +198,7 @@ public class ExportacaoDados : IDisposable
             // On a write failure, arquivo_anteriormente_salvo and nome_arquivo_anteriormente_salvo
             // keep their earlier values.
             this.texto_barra_status_4 = "Erro ao salvar. Não foi possivel salvar o arquivo especificado";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
 
             return false;
         }
@@ -223,9 +220,8 @@ public class ExportacaoDados : IDisposable
 
     protected void raise_EventoSaveDialogFHF()
     {
-        _EventHandler_AbreSaveDialogFHF eventHandler = null;
-        eventHandler = EventoSaveDialogFHF;
-        if (!(eventHandler == null))
+        _EventHandler_AbreSaveDialogFHF eventHandler = EventoSaveDialogFHF;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -252,8 +248,8 @@ public class ExportacaoDados : IDisposable
 
         // atualiza barra de status
 
-        texto_barra_status_3 = 2;
-        DisparaEventoEventoAtualizaBarraStatusExportação(texto_barra_status_3);
+        tipo_exportacao = 2;
+        DisparaEventoAtualizaBarraStatusExportação(tipo_exportacao);
 
         arquivo_grafico = DisparaEventoAbreSaveDialogGrafico();
 
@@ -263,7 +259,7 @@ public class ExportacaoDados : IDisposable
         if (arquivo_grafico == "CANCELADO")
         {
             texto_barra_status_4 = "Exportação de gráfico cancelada";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return;
         }
 
@@ -272,7 +268,7 @@ public class ExportacaoDados : IDisposable
             System.Windows.Forms.MessageBox.Show("ERRO 082: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
 
             texto_barra_status_4 = "Erro ao exportar gráfico";
-            DisparaEventoEventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
             return;
         }
 
@@ -281,9 +277,8 @@ public class ExportacaoDados : IDisposable
 
     protected void raise_EventoSaveDialogGrafico()
     {
-        _EventHandler_AbreSaveDialogGrafico eventHandler = null;
-        eventHandler = EventoSaveDialogGrafico;
-        if (!(eventHandler == null))
+        _EventHandler_AbreSaveDialogGrafico eventHandler = EventoSaveDialogGrafico;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -301,13 +296,12 @@ public class ExportacaoDados : IDisposable
 
 
     //  AtualizaNomeArquivoAberto  //
-    protected void raise_EventoAtualizaNomeArquivo(string value0)
+    protected void raise_EventoAtualizaNomeArquivo(string arquivo)
     {
-        _EventHandler_NomeArquivo2 eventHandler = null;
-        eventHandler = EventoAtualizaNomeArquivo;
-        if (!(eventHandler == null))
+        _EventHandler_NomeArquivo eventHandler = EventoAtualizaNomeArquivo;
+        if (eventHandler != null)
         {
-            eventHandler(value0);
+            eventHandler(arquivo);
         }
     }
 
@@ -321,37 +315,35 @@ public class ExportacaoDados : IDisposable
     //
     //Atualiza Barra status relacionada com exportacao para arquivo FHF
     //
-    protected void raise_EventoAtualizaBarraStatusExportação(int value0)
+    protected void raise_EventoAtualizaBarraStatusExportação(int tipo_exportacao)
     {
-        _EventHandler_AtualizaBarraStatusExportação eventHandler = null;
-        eventHandler = EventoAtualizaBarraStatusExportação;
-        if (!(eventHandler == null))
+        _EventHandler_AtualizaBarraStatusExportação eventHandler = EventoAtualizaBarraStatusExportação;
+        if (eventHandler != null)
         {
-            eventHandler(value0);
+            eventHandler(tipo_exportacao);
         }
     }
 
 
-    public void DisparaEventoEventoAtualizaBarraStatusExportação(int texto_barra_status_3)
+    public void DisparaEventoAtualizaBarraStatusExportação(int tipo_exportacao)
     {
-        raise_EventoAtualizaBarraStatusExportação(texto_barra_status_3);
+        raise_EventoAtualizaBarraStatusExportação(tipo_exportacao);
     }
 
 
-    protected void raise_EventoAtualizaBarraStatusExportação1(string value0)
+    protected void raise_EventoAtualizaTextoBarraStatusExportação(string texto)
     {
-        _EventHandler_AtualizaBarraStatusExportação1 eventHandler = null;
-        eventHandler = EventoAtualizaBarraStatusExportação1;
-        if (!(eventHandler == null))
+        _EventHandler_AtualizaTextoBarraStatusExportação eventHandler = EventoAtualizaTextoBarraStatusExportação;
+        if (eventHandler != null)
         {
-            eventHandler(value0);
+            eventHandler(texto);
         }
     }
 
 
-    public void DisparaEventoEventoAtualizaBarraStatusExportação1(string texto_barra_status_4)
+    public void DisparaEventoAtualizaTextoBarraStatusExportação(string texto_barra_status_4)
     {
-        raise_EventoAtualizaBarraStatusExportação1(texto_barra_status_4);
+        raise_EventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
     }
 
 
@@ -368,9 +360,8 @@ public class ExportacaoDados : IDisposable
 
     protected void raise_EventoSalvaPathsArquivosRecentes()
     {
-        _EventHandler_SalvaPathsArquivosRecentes eventHandler = null;
-        eventHandler = EventoSalvaPathsArquivosRecentes;
-        if (!(eventHandler == null))
+        _EventHandler_SalvaPathsArquivosRecentes eventHandler = EventoSalvaPathsArquivosRecentes;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -396,7 +387,7 @@ public class ExportacaoDados : IDisposable
             }
             finally
             {
-                ((IDisposable)this.interfaceArquivosExp).Dispose();
+                this.interfaceArquivosExp.Dispose();
             }
     }
     public void Dispose()

@@ -267,7 +267,7 @@ public class FormPrincipal : Form
             labelStatus.Text = "Arquivo salvo: " + Path.GetFileName(arquivo);
         });
         exportacao.EventoAtualizaBarraStatusExportação += Exportacao_EventoAtualizaBarraStatusExportacao;
-        exportacao.EventoAtualizaBarraStatusExportação1 += texto => NaTela(delegate { labelStatus.Text = texto; });
+        exportacao.EventoAtualizaTextoBarraStatusExportação += texto => NaTela(delegate { labelStatus.Text = texto; });
         exportacao.EventoSalvaPathsArquivosRecentes += () => AdicionaArquivoRecente(exportacao.arquivo);
 
         // Importação (abrir FHF)
@@ -279,7 +279,7 @@ public class FormPrincipal : Form
         importacao.EventoTrocaNomeArquivaExportacao += Importacao_EventoTrocaNomeArquivaExportacao;
         importacao.EventoAtualizaBarraStatus_arquivoFHF += Importacao_EventoAtualizaBarraStatus_arquivoFHF;
         importacao.EventoAtualizaFlagArquivoAbertoSalvo += Importacao_EventoAtualizaFlagArquivoAbertoSalvo;
-        importacao.EventoSalvaPathsArquivosRecentes1 += () => AdicionaArquivoRecente(importacao.arquivo);
+        importacao.EventoSalvaPathsArquivosRecentes += () => AdicionaArquivoRecente(importacao.arquivo);
 
         // Gráfico (roda dentro do Paint, já na thread da tela)
         grafico.EventoAtualizaWidthSplit2Panel2 += () => { grafico.largura_Panel2 = splitContainer2.Panel2.Width; };

@@ -15,14 +15,14 @@ public partial class ImportacaoDados : IDisposable
 	public bool abrir_arquivo_recente;
 
     public event _EventHandler_AbreOpenDialogFHF_Abrir EventoOpenDialogFHF_Abrir;
-    public event _EventHandler_NomeArquivo1 EventoAtualizaNomeArquivo;
+    public event _EventHandler_NomeArquivo EventoAtualizaNomeArquivo;
 	public event _EventHandler_AtualizaTreeView EventoAtualizaTreeView;
-	public event _EventHandler_LimpaArvoreMedicoes1 EventoLimpaArvoreMedicoes;
+	public event _EventHandler_LimpaArvoreMedicoes EventoLimpaArvoreMedicoes;
 	public event _EventHandler_DesabilitaFuncionalidadesPrecisamArquivoAberto EventoDesabilitaFuncionalidadesPrecisamArquivoAberto;
 	public event _EventHandler_TrocaNomeArquivaExportacao EventoTrocaNomeArquivaExportacao;
     public event _EventHandler_AtualizaBarraStatus_arquivoFHF EventoAtualizaBarraStatus_arquivoFHF;
     public event _EventHandler_AtualizaFlagArquivoAbertoSalvo EventoAtualizaFlagArquivoAbertoSalvo;
-    public event _EventHandler_SalvaPathsArquivosRecentes1 EventoSalvaPathsArquivosRecentes1;
+    public event _EventHandler_SalvaPathsArquivosRecentes EventoSalvaPathsArquivosRecentes;
     public ImportacaoDados() { }// ImportacaoDados
 
     private void LiberaRecursos()
@@ -33,9 +33,9 @@ public partial class ImportacaoDados : IDisposable
     /// <summary>
     /// Must be called before ImportaArquivosFHF, which calls dados1 without a null check.
     /// </summary>
-    public void InicializacaoImportaçãoDados(Dados dados3)
+    public void InicializacaoImportaçãoDados(Dados dados)
     {
-		dados1 = dados3;
+		dados1 = dados;
 	}// ImportaçãoDados
 
 
@@ -47,13 +47,6 @@ public partial class ImportacaoDados : IDisposable
     /// </summary>
     public void ImportaArquivosFHF()
     {
-        string lixo = null;
-        lixo = null;
-        string file_name_in = null;
-        file_name_in = lixo;
-        string file_name_form = null;
-        file_name_form = lixo;
-
         if (dados1.Le_numero_pastas() > 0)
         {
             if (dados1.Verifica_Se_Dados_salvos())
@@ -61,7 +54,7 @@ public partial class ImportacaoDados : IDisposable
                 dados1.dados_nao_salvos = false;
                 // When abrir_arquivo_recente is true, no dialog opens. The caller must already
                 // have set arquivo_recente_para_abrir.
-                if (this.abrir_arquivo_recente == false) file_name_in = DisparaEventoAbreOpenDialogFHF_Abrir();
+                if (this.abrir_arquivo_recente == false) DisparaEventoAbreOpenDialogFHF_Abrir();
             }
             else dados1.dados_nao_salvos = true;
         }
@@ -69,11 +62,10 @@ public partial class ImportacaoDados : IDisposable
         {
             dados1.dados_nao_salvos = false;
             if (this.abrir_arquivo_recente == false)
-                file_name_form = DisparaEventoAbreOpenDialogFHF_Abrir();
+                DisparaEventoAbreOpenDialogFHF_Abrir();
         }
 
-        // The dialog result reaches this.arquivo through DisparaEventoAbreOpenDialogFHF_Abrir, not
-        // through the locals above.
+        // The dialog result reaches this.arquivo through DisparaEventoAbreOpenDialogFHF_Abrir.
         if( dados1.dados_nao_salvos == false )
         {
             if( this.abrir_arquivo_recente == true ) this.arquivo = this.arquivo_recente_para_abrir;
@@ -92,11 +84,10 @@ public partial class ImportacaoDados : IDisposable
             else if( AbreArquivoFHF( this.arquivo ) == false )
             {
                 // The empty name is passed on below so the displayed file name is cleared.
-                lixo = "";
                 System.Windows.Forms.MessageBox.Show("ERRO 079: Falha ao abrir arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                 DisparaEventoDesabilitaFuncionalidadesPrecisamArquivoAberto();
                 DisparaEventoLimpaArvoreMedicoes();
-                DisparaEventoAtualizaNomeArquivo(lixo);
+                DisparaEventoAtualizaNomeArquivo("");
                 // This flag is true only while the status-bar handler runs, so the handler can
                 // tell an open error from a normal open.
                 this.barra_status_erro_ao_abrir = true;
@@ -106,16 +97,15 @@ public partial class ImportacaoDados : IDisposable
         }
         // Reached after both a successful open and a failed open, and when the open was refused
         // over unsaved data.
-        DisparaEventoEventoAtualizaFlagArquivoAbertoSalvo(); // atualiza funcionalidades nao abertas
+        DisparaEventoAtualizaFlagArquivoAbertoSalvo(); // atualiza funcionalidades nao abertas
     }// importaarquivosfhf
 
 
 
     protected void raise_EventoOpenDialogFHF_Abrir()
     {
-        _EventHandler_AbreOpenDialogFHF_Abrir eventHandler = null;
-        eventHandler = EventoOpenDialogFHF_Abrir;
-        if( !(eventHandler == null) )
+        _EventHandler_AbreOpenDialogFHF_Abrir eventHandler = EventoOpenDialogFHF_Abrir;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -133,13 +123,12 @@ public partial class ImportacaoDados : IDisposable
 
 
     // AtualizaNomeArquivoAberto  //
-    protected void raise_EventoAtualizaNomeArquivo(string value0)
+    protected void raise_EventoAtualizaNomeArquivo(string arquivo)
     {
-        _EventHandler_NomeArquivo1 eventHandler = null;
-        eventHandler = EventoAtualizaNomeArquivo;
-        if( !(eventHandler == null) )
+        _EventHandler_NomeArquivo eventHandler = EventoAtualizaNomeArquivo;
+        if (eventHandler != null)
         {
-            eventHandler( value0 );
+            eventHandler( arquivo );
         }
     }
     public void DisparaEventoAtualizaNomeArquivo( string arquivo )
@@ -154,9 +143,8 @@ public partial class ImportacaoDados : IDisposable
     ///  Atualiza TreeView ()
     protected void raise_EventoAtualizaTreeView()
     {
-        _EventHandler_AtualizaTreeView eventHandler = null;
-        eventHandler = EventoAtualizaTreeView;
-        if( !(eventHandler == null) )
+        _EventHandler_AtualizaTreeView eventHandler = EventoAtualizaTreeView;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -170,9 +158,8 @@ public partial class ImportacaoDados : IDisposable
 
     protected void raise_EventoLimpaArvoreMedicoes()
     {
-        _EventHandler_LimpaArvoreMedicoes1 eventHandler = null;
-        eventHandler = EventoLimpaArvoreMedicoes;
-        if( !(eventHandler == null) )
+        _EventHandler_LimpaArvoreMedicoes eventHandler = EventoLimpaArvoreMedicoes;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -192,9 +179,8 @@ public partial class ImportacaoDados : IDisposable
 
     protected void raise_EventoDesabilitaFuncionalidadesPrecisamArquivoAberto()
     {
-        _EventHandler_DesabilitaFuncionalidadesPrecisamArquivoAberto eventHandler = null;
-        eventHandler = EventoDesabilitaFuncionalidadesPrecisamArquivoAberto;
-        if( !(eventHandler == null) )
+        _EventHandler_DesabilitaFuncionalidadesPrecisamArquivoAberto eventHandler = EventoDesabilitaFuncionalidadesPrecisamArquivoAberto;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -208,9 +194,8 @@ public partial class ImportacaoDados : IDisposable
 
     protected void raise_EventoTrocaNomeArquivaExportacao()
     {
-        _EventHandler_TrocaNomeArquivaExportacao eventHandler = null;
-        eventHandler = EventoTrocaNomeArquivaExportacao;
-        if( !(eventHandler == null) )
+        _EventHandler_TrocaNomeArquivaExportacao eventHandler = EventoTrocaNomeArquivaExportacao;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -229,9 +214,8 @@ public partial class ImportacaoDados : IDisposable
     //  
     protected void raise_EventoAtualizaBarraStatus_arquivoFHF()
     {
-        _EventHandler_AtualizaBarraStatus_arquivoFHF eventHandler = null;
-        eventHandler = EventoAtualizaBarraStatus_arquivoFHF;
-        if( !(eventHandler == null) )
+        _EventHandler_AtualizaBarraStatus_arquivoFHF eventHandler = EventoAtualizaBarraStatus_arquivoFHF;
+        if (eventHandler != null)
         {
             eventHandler();
         }
@@ -247,35 +231,30 @@ public partial class ImportacaoDados : IDisposable
 
     protected void raise_EventoAtualizaFlagArquivoAbertoSalvo()
     {
-        _EventHandler_AtualizaFlagArquivoAbertoSalvo eventHandler = null;
-        eventHandler = EventoAtualizaFlagArquivoAbertoSalvo;
-        if( !(eventHandler == null) )
+        _EventHandler_AtualizaFlagArquivoAbertoSalvo eventHandler = EventoAtualizaFlagArquivoAbertoSalvo;
+        if (eventHandler != null)
         {
             eventHandler();
         }
     }
-    public void DisparaEventoEventoAtualizaFlagArquivoAbertoSalvo()
+    public void DisparaEventoAtualizaFlagArquivoAbertoSalvo()
     {
         raise_EventoAtualizaFlagArquivoAbertoSalvo();
     }
 
 
 
-    protected void raise_EventoSalvaPathsArquivosRecentes1()
+    protected void raise_EventoSalvaPathsArquivosRecentes()
     {
-        _EventHandler_SalvaPathsArquivosRecentes1 eventHandler = null;
-        eventHandler = EventoSalvaPathsArquivosRecentes1;
-        if( !(eventHandler == null) )
+        _EventHandler_SalvaPathsArquivosRecentes eventHandler = EventoSalvaPathsArquivosRecentes;
+        if (eventHandler != null)
         {
             eventHandler(  );
         }
     }
-    /// <summary>
-    /// This raises EventoSalvaPathsArquivosRecentes1. The public name omits the trailing 1.
-    /// </summary>
     public void DisparaEventoSalvaPathsArquivosRecentes()
     {
-        raise_EventoSalvaPathsArquivosRecentes1();
+        raise_EventoSalvaPathsArquivosRecentes();
     }
 
 
@@ -297,8 +276,7 @@ public partial class ImportacaoDados : IDisposable
 
 		// Each byte was shifted down to the low 8 bits above, so shifting by 24, 16, 8 and 0
 		// places it in the opposite position.
-		uint be = ( be_array[0] << 24 ) | (be_array[1] << 16) | (be_array[2] << 8) | (be_array[3]);
-		return be; 
+		return ( be_array[0] << 24 ) | (be_array[1] << 16) | (be_array[2] << 8) | (be_array[3]);
 	}
 
 
@@ -317,7 +295,7 @@ public partial class ImportacaoDados : IDisposable
             }
             finally
             {
-                ((IDisposable)this.interfaceArquivosExp).Dispose();
+                this.interfaceArquivosExp.Dispose();
             }
     }
     public void Dispose()

@@ -161,7 +161,7 @@ public class ArquivosTests
         ExportacaoDados exportacao = Exportacao(DuasPastas());
         string status = null;
         exportacao.EventoSaveDialogCSV += () => { };
-        exportacao.EventoAtualizaBarraStatusExportação1 += texto => status = texto;
+        exportacao.EventoAtualizaTextoBarraStatusExportação += texto => status = texto;
         string antes = string.Join(",", Directory.GetFiles(Path.GetTempPath(), "*.csv"));
         exportacao.ExportaArquivosCSV();
 
