@@ -24,8 +24,8 @@ public class InterfaceArquivosExp : IDisposable {
     public InterfaceArquivosExp() {
     }
 
-    public void InicializacaoInterfaceArquivosExp(Dados dados4) {
-        this.dados1 = dados4;
+    public void InicializacaoInterfaceArquivosExp(Dados dados) {
+        this.dados1 = dados;
     }
 
     /// <summary>
@@ -150,17 +150,14 @@ public class InterfaceArquivosExp : IDisposable {
         // The minute decimals are taken as exactly four digits, since they are divided by 10000.
         valor_casa_decimal = System.Convert.ToDouble(str) / 10000;
         parte_fracionada_valor = (parte_fracionada_valor + valor_casa_decimal) / 60;
-        parte_inteira_valor = parte_inteira_valor + parte_fracionada_valor;
-        double geo_graus = parte_inteira_valor;
-        return geo_graus;
+        return parte_inteira_valor + parte_fracionada_valor;
     }
 
     public string determina_sinal(string coordenada_geral) {
-        string str = null;
-        str = " ";
+        string str = " ";
 
         // S or W gives "-", and N or E gives "+". Otherwise the result is a blank, which
-        // retorna_teste treats as positive.
+        // retorna_graus_com_sinal treats as positive.
         if (coordenada_geral.Contains("S") | coordenada_geral.Contains("W")) {
             str = "-";
         }
@@ -169,8 +166,7 @@ public class InterfaceArquivosExp : IDisposable {
                 str = "+";
             }
         }
-        string sinal = str;
-        return sinal;
+        return str;
     }
 
     public void Converte_coordenadas_UTM(Pasta pasta_exp, uint medicao, CoordenadasUTM temp_coord) {
@@ -200,8 +196,8 @@ public class InterfaceArquivosExp : IDisposable {
         int HSN;
         int ZonaUTM;
         double _E0, utm_e;
-        val_MedidaLong = retorna_teste(coord_long);
-        val_MedidaLat = retorna_teste(coord_lat);
+        val_MedidaLong = retorna_graus_com_sinal(coord_long);
+        val_MedidaLat = retorna_graus_com_sinal(coord_lat);
         latVal = val_MedidaLat * (Math.PI / 180.0);
 
         double a = 6378137;
@@ -298,7 +294,7 @@ public class InterfaceArquivosExp : IDisposable {
         temp_coord.hemisferio = (uint)HSN;
     }
 
-    public double retorna_teste(string coordenada_geral) {
+    public double retorna_graus_com_sinal(string coordenada_geral) {
         double valor;
         double geo_graus;
         string sinal = null;
@@ -310,17 +306,16 @@ public class InterfaceArquivosExp : IDisposable {
         else {
             valor = geo_graus;
         }
-        double valor_ret = valor;
-        return valor_ret;
+        return valor;
     }
 
     protected virtual void Dispose(bool disposing) {
         if (disposing) {
-            ks();
+            LiberaRecursos();
         }
     }
 
-    private void ks() {
+    private void LiberaRecursos() {
     }
 
     #region IDisposable Members

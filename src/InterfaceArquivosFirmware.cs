@@ -117,7 +117,7 @@ public class InterfaceArquivosFirmware : IDisposable
     }
 
     // Releases the resources used by the InterfaceArquivosFirmware.
-    protected virtual void Dispose(bool e)
+    protected virtual void Dispose(bool disposing)
     {
     }
 
