@@ -47,18 +47,11 @@ public class Grafico : IDisposable
 	public Grafico()
 	{
 		//Inicializações
-		Color color1, color2, color3, color4;
-		Medicao_HFM medicao_HFM1 = null;
-		Medicao_HFM medicao_HFM2 = null;
 		//Cores default
-		color1 = Color.White;
-		cor_fundo = color1;
-		color2 = Color.Blue;
-		cor_objetos = color2;
-		color3 = Color.Black;
-		cor_eixos = color3;
-		color4 = Color.Green;
-		cor_media = color4;
+		cor_fundo = Color.White;
+		cor_objetos = Color.Blue;
+		cor_eixos = Color.Black;
+		cor_media = Color.Green;
 		//Defines iniciais
 		largura_varias_barras = 25;
 		largura_espaco_varias_barras = 15;
@@ -73,15 +66,13 @@ public class Grafico : IDisposable
 		subtitulo_padrao = true;
 		impressao_selecionada = false;
 		exportacao_selecionada = false;
-		medicao_HFM1 = new Medicao_HFM();
-		medicao_HFM2 = new Medicao_HFM();
 		//ScrollBar
 		med_inicial_grafico = 0;
 		posicao_scrollbar = 0;
 	}
 
 	//Metodo de dispose
-	private void _Dispose()
+	private void LiberaRecursos()
 	{ }
 
 	//Dispose
@@ -89,7 +80,7 @@ public class Grafico : IDisposable
 	{
 		if (disposing)
 		{
-			_Dispose();
+			LiberaRecursos();
 		}
 	}
 
@@ -128,14 +119,11 @@ public class Grafico : IDisposable
         {
             altura_minima_grafico = 470;
         }
-        Size size1, size2, size3;
-		Size size4 = new Size((int)largura_minima_grafico, (int)altura_minima_grafico);
-		panel1.MinimumSize = size4;
+		panel1.MinimumSize = new Size((int)largura_minima_grafico, (int)altura_minima_grafico);
 		if (!mostrar_varias_barras)
 		{
             // A single bar always uses a fixed 814-pixel-wide panel.
-            size3 = new Size(814, (int)altura_minima_grafico);
-			panel1.Size = size3;
+			panel1.Size = new Size(814, (int)altura_minima_grafico);
 		}
 		else if (mostrar_varias_barras == true)
 		{
@@ -149,8 +137,7 @@ public class Grafico : IDisposable
 				// With the numbers above the panel width is 31.768 * 977 + 23 * 40 + 15 + 140 + 2
 				// = 32114 pixels.
 				largura_minima_grafico_varias_barras = (uint)(med_por_pixels * (numero_medicoes_pasta_selecionada - num_med_a_mostrar) + num_med_a_mostrar * (largura_varias_barras + largura_espaco_varias_barras) + largura_espaco_varias_barras + 2 * 70 + 2);
-				size2 = new Size((int)largura_minima_grafico_varias_barras, (int)altura_minima_grafico);
-				panel1.Size = size2;
+				panel1.Size = new Size((int)largura_minima_grafico_varias_barras, (int)altura_minima_grafico);
 			}
 			else
 			{
@@ -158,14 +145,11 @@ public class Grafico : IDisposable
 				// Every bar gets full width plus a 70-pixel margin on each side. For 10
 				// measurements: 10 * 40 + 15 + 140 = 555.
 				largura_minima_grafico_varias_barras = numero_medicoes_pasta_selecionada * (largura_varias_barras + largura_espaco_varias_barras) + largura_espaco_varias_barras + 2 * 70;
-				size1 = new Size((int)largura_minima_grafico_varias_barras, (int)altura_minima_grafico);
-				panel1.Size = size1;
+				panel1.Size = new Size((int)largura_minima_grafico_varias_barras, (int)altura_minima_grafico);
 			}
 		}
-		Size size5 = panel1.Size;
-		largura_grafico = size5.Width;
-		Size size6 = panel1.Size;
-		altura_grafico = size6.Height;
+		largura_grafico = panel1.Size.Width;
+		altura_grafico = panel1.Size.Height;
 		grafico1.FillRectangle(fundo, x, y, largura_grafico, altura_grafico);
 		fundo.Dispose();
 		if (medicao_selecionada)
@@ -345,7 +329,6 @@ public class Grafico : IDisposable
 	//Desenha as barras do grafico
 	public void Desenha_barras_grafico(float width_final, float height_final)
 	{
-		bool flag = true;
 		double h;
 		SolidBrush solidBrush1 = null;
 		uint num;
@@ -419,7 +402,7 @@ public class Grafico : IDisposable
 			System.Drawing.PointF pointF = new PointF(width, y);
 			grafico1.DrawString(str, font2, solidBrush1, pointF, stringFormat1);
 		}
-		else if (mostrar_varias_barras == flag)
+		else if (mostrar_varias_barras == true)
 		{
 			if (impressao_selecionada || exportacao_selecionada)
 			{
@@ -437,7 +420,7 @@ public class Grafico : IDisposable
 			// Both folder arrays need entries up to num_med_a_mostrar - 1.
 			for (num = (uint)med_inicial_grafico; num < num_med_a_mostrar; num++)
 			{
-				x = (float)((float)inicio_varias_barras);
+				x = inicio_varias_barras;
 				width = (float)largura_varias_barras;
 				if (valor_medicoes_pasta[num] == 0)
 				{
@@ -527,7 +510,6 @@ public class Grafico : IDisposable
             num3 = 0.8 * h + 0.1 * h - altura_barra;
             y = (float)num3;
 			num3 = num1 / 10;
-			float num4;
 			x = 70;
 			width = (float)(num1 - 2 * num3);
 			if (mostrar_varias_barras == true)
@@ -543,8 +525,7 @@ public class Grafico : IDisposable
 				// The label shows the stored mean divided by 10, the same units as the Y-axis
 				// numbers.
 				valor_media = (float)media_pasta_selecionada_temp / 10;
-				num4 = valor_media;
-				string_valor_media = num4.ToString("N", numberFormatInfo1);
+				string_valor_media = valor_media.ToString("N", numberFormatInfo1);
 				pointF1.X = 15f;
 				pointF1.Y = (float)((double)y + (double)((float)offset_altura_numeros_linhas_media));
 				grafico1.DrawString(string_valor_media, font1, solidBrush1, pointF1, stringFormat2);
@@ -560,7 +541,6 @@ public class Grafico : IDisposable
 
 	public void Desenha_eixos(float width_final, float height_final)
 	{
-		const bool flag = true;
 		SolidBrush solidBrush1 = new SolidBrush(cor_fundo);
 		//Eixos
 		solidBrush1.Color = cor_eixos;
@@ -574,9 +554,9 @@ public class Grafico : IDisposable
 		num7 = height_final / 10d;
 		if (!mostrar_varias_barras)
 		{
-			x = (float)70f;
+			x = 70f;
 			y = (float)num7;
-			width = (float)(2.0);
+			width = 2f;
 			// The axis runs from 0.1h to 0.9h. Grid lines split that span into
 			// numero_linhas_escala equal steps.
 			num1 = (double)((float)height_final) - (float)(2.0 * (float)num7);
@@ -597,10 +577,10 @@ public class Grafico : IDisposable
 				grafico1.FillRectangle(solidBrush1, x, y, width, height);
 			}
 		}
-		else if (mostrar_varias_barras == flag)
+		else if (mostrar_varias_barras == true)
 		{
 			num2 = num6 - 2 * num7;
-			x = (float)70f;
+			x = 70f;
 			num7 = num7 + num2;
 			y = (float)num7;
 			width = (float)(width_final - 2 * 70f - 7);
@@ -620,7 +600,6 @@ public class Grafico : IDisposable
 	//Desenha o título e subtitulo do grafico
 	public void Desenha_titulo_subtitulo(float width_final, float height_final)
 	{
-		const bool flag = true;
 		StringFormat stringFormat1;
 		SolidBrush solidBrush1 = null;
 		System.Drawing.PointF pointF1;
@@ -635,7 +614,7 @@ public class Grafico : IDisposable
 		stringFormat1 = new StringFormat(StringFormatFlags.NoClip);
 		stringFormat1.LineAlignment = StringAlignment.Near;
 		stringFormat1.Alignment = StringAlignment.Center;
-		if (titulo_padrao == flag)
+		if (titulo_padrao == true)
 		{
 			//Titulo principal
 			titulo_principal = "Pasta" + ": " + subtitulo_principal_temp;
@@ -644,14 +623,14 @@ public class Grafico : IDisposable
 		// Centred on the visible Panel2 width. On screen, the scroll offset is added so the title
 		// stays in view.
 		pointF1.X = (float)(largura_Panel2 / (double)2f);
-		if (mostrar_varias_barras == flag && !exportacao_selecionada)
+		if (mostrar_varias_barras == true && !exportacao_selecionada)
 		{
 			pointF1.X = (float)(largura_Panel2 / (double)2f + (double)posicao_scrollbar);
 		}
 		pointF1.Y = 5;
 		grafico1.DrawString(titulo_principal, font3, solidBrush1, pointF1, stringFormat1);
 
-		if (subtitulo_padrao == flag)
+		if (subtitulo_padrao == true)
 		{
 			//SubTitulo principal
 			subtitulo_principal = "";
@@ -672,33 +651,30 @@ public class Grafico : IDisposable
 	//Desenha os titulos dos eixos
 	public void Desenha_título_eixos(float width_final, float height_final)
 	{
-		const bool flag = true;
 		SolidBrush solidBrush1 = new SolidBrush(cor_eixos);
 		//Desenha o título eixos
 		Font font2;
 		double num1;
-        System.Drawing.PointF pointF1, pointF2;
+        System.Drawing.PointF pointF1;
         float num5;
 		double num6, num7;
-		System.Drawing.PointF pointF3, pointF4;
 		num1 = width_final / (double)10f;
 		num7 = height_final / (double)10f;
 		font2 = new Font("Arial", 8f);
 		x = (float)40f;
 		//Mostrar varias barras label for yaxis
-		if (mostrar_varias_barras == flag && !impressao_selecionada && !exportacao_selecionada)
+		if (mostrar_varias_barras == true && !impressao_selecionada && !exportacao_selecionada)
 		{
 			x = (float)(posicao_scrollbar + 40);
 		}
 		num7 = num7 - 40;
 		y = (float)num7;
 		string text = "Total de\nUmidade";
-		pointF4 = new PointF(x, y);
-		pointF3 = pointF4;
-		grafico1.DrawString(text, font2, solidBrush1, pointF3);
+		pointF1 = new PointF(x, y);
+		grafico1.DrawString(text, font2, solidBrush1, pointF1);
 		num7 = (float)(0.09 * height_final);
 		x = (float)num1;
-		if (mostrar_varias_barras == flag)
+		if (mostrar_varias_barras == true)
 		{
 			num6 = height_final - 2 * num7;
 			y = (float)(num7 + num6 + 2);
@@ -733,8 +709,7 @@ public class Grafico : IDisposable
 		y = (float)((double)((float)(-(float)num7)) + (double)height);
 		solidBrush1.Color = cor_eixos;
 		text = "Nome da\nMedição";
-		pointF2 = new PointF(width, y);
-		pointF1 = pointF2;
+		pointF1 = new PointF(width, y);
 		grafico1.DrawString(text, font2, solidBrush1, pointF1);
 	}
 
@@ -764,7 +739,6 @@ public class Grafico : IDisposable
 		System.Drawing.PointF pointF1;
 		pointF1 = default(System.Drawing.PointF);
 		num3 = height_final;
-		float num5;
 		num3 = num3 / (double)10f;
 		x = 70;
 		y = (float)num3;
@@ -781,8 +755,7 @@ public class Grafico : IDisposable
 			// Labels are in tenths of the stored values. Start 200 and increment 2.5 give 20.0,
 			// 22.5, 25.0 and so on.
 			num1 = (float)(num * incremento_escala + valor_inicio_escala / (double)10f);
-			num5 = num1;
-			str = num5.ToString("N", numberFormatInfo1);
+			str = num1.ToString("N", numberFormatInfo1);
 			grafico1.DrawString(str, font1, solidBrush1, pointF1, stringFormat1);
 
 			// Moves up by the same step as the grid lines in Desenha_eixos, so each number lines
@@ -794,7 +767,6 @@ public class Grafico : IDisposable
 	//Desenha as estaticas em cima do grafico
 	public void Desenha_estaticos(float width_final, float height_final)
 	{
-		bool flag = true;
 		System.Globalization.NumberFormatInfo numberFormatInfo1;
 		SolidBrush solidBrush1 = null;
 		numberFormatInfo1 = null;
@@ -818,7 +790,7 @@ public class Grafico : IDisposable
 		{
 			x = (float)(posicao_scrollbar - 2 * 2);
 		}
-		y = (float)0;
+		y = 0;
 		width = (float)(70 + 2 * 2);
 		height = (float)height_final;
 		// The mean label must be drawn after this strip, or it would be covered.
@@ -827,7 +799,7 @@ public class Grafico : IDisposable
 		//Eixos statico
 		if (impressao_selecionada || exportacao_selecionada)
 		{
-			x = (float)70f;
+			x = 70f;
         }
 		else
 		{
@@ -859,7 +831,7 @@ public class Grafico : IDisposable
 			{
 				altura_barra = 1;
 			}
-			else if (mostrar_medicao_zoom == flag)
+			else if (mostrar_medicao_zoom == true)
 			{
 				altura_barra = ((double)media_pasta_selecionada_temp - valor_inicio_escala) /
 						(valor_final_escala - valor_inicio_escala) * 0.8 * num4;
@@ -874,8 +846,7 @@ public class Grafico : IDisposable
 			y = (float)num6;
 			solidBrush1.Color = cor_media;
 			valor_media = (float)media_pasta_selecionada_temp / 10;
-			float num9 = valor_media;
-			string_valor_media = num9.ToString("N", numberFormatInfo1);
+			string_valor_media = valor_media.ToString("N", numberFormatInfo1);
 			pointF1.Y = (float)((double)y + (double)(float)offset_altura_numeros_linhas_media);
 			if (impressao_selecionada || exportacao_selecionada)
 			{
