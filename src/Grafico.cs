@@ -330,7 +330,7 @@ public class Grafico : IDisposable
 	public void Desenha_barras_grafico(float width_final, float height_final)
 	{
 		double h;
-		SolidBrush solidBrush1 = null;
+		SolidBrush solidBrush1;
 		uint num;
 		System.Globalization.NumberFormatInfo numberFormatInfo1;
 		double num1;
@@ -601,12 +601,10 @@ public class Grafico : IDisposable
 	public void Desenha_titulo_subtitulo(float width_final, float height_final)
 	{
 		StringFormat stringFormat1;
-		SolidBrush solidBrush1 = null;
+		SolidBrush solidBrush1;
 		System.Drawing.PointF pointF1;
 		Font font2;
-		Font font3 = null;
-		font2 = null;
-		stringFormat1 = null;
+		Font font3;
 		solidBrush1 = new SolidBrush(cor_eixos);
 		font3 = new Font("Arial", 12, FontStyle.Bold);
 		font2 = new Font("Arial", 8f);
@@ -721,11 +719,7 @@ public class Grafico : IDisposable
 		System.Globalization.NumberFormatInfo numberFormatInfo1;
 		string str;
 		Font font1;
-		SolidBrush solidBrush1 = null;
-		numberFormatInfo1 = null;
-		stringFormat1 = null;
-		font1 = null;
-		str = null;
+		SolidBrush solidBrush1;
 		solidBrush1 = new SolidBrush(cor_eixos);
 		numberFormatInfo1 = new System.Globalization.NumberFormatInfo();
 		numberFormatInfo1.NumberDecimalDigits = 1;
@@ -768,12 +762,11 @@ public class Grafico : IDisposable
 	public void Desenha_estaticos(float width_final, float height_final)
 	{
 		System.Globalization.NumberFormatInfo numberFormatInfo1;
-		SolidBrush solidBrush1 = null;
-		numberFormatInfo1 = null;
+		SolidBrush solidBrush1;
 		double num4;
-		StringFormat stringFormat1 = null;
+		StringFormat stringFormat1;
 		double num6;
-		Font font1 = null;
+		Font font1;
 		solidBrush1 = new SolidBrush(cor_fundo);
 		System.Drawing.PointF pointF1;
 		double num5;
