@@ -60,7 +60,7 @@ public class Atualizacao_SW_Emb : IDisposable
     public static byte[] nova_flash = new byte[30720];
     public static byte[] flash_lida = new byte[30720];
 
-    public string texto_barra_status_1;
+    public string texto_barra_status;
 
 
     public uint status_compatibilidade = 0;
@@ -386,8 +386,8 @@ public class Atualizacao_SW_Emb : IDisposable
                         //houve estouro na serial - erro comunicacao!
                         ErroAtualizacao();
                         MessageBox.Show("Falha na atualização de software - leitura de dados", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        texto_barra_status_1 = "Falha na atualização de software - leitura de dados";
-                        DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                        texto_barra_status = "Falha na atualização de software - leitura de dados";
+                        DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
                         avisos_atualizacao_firmware = "Falha na comunicação - não houve resposta";
 
                         break;
@@ -401,8 +401,8 @@ public class Atualizacao_SW_Emb : IDisposable
                 {
                     ErroAtualizacao();
                     MessageBox.Show("Falha na atualização de software - inicialização", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    texto_barra_status_1 = "Falha na atualização de software - inicialização";
-                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                    texto_barra_status = "Falha na atualização de software - inicialização";
+                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
                     avisos_atualizacao_firmware = "Falha na atualização de software.";
                 }
 
@@ -490,8 +490,8 @@ public class Atualizacao_SW_Emb : IDisposable
                     {
                         estado_percentual_atualizacao_firmware++;
                         avisos_atualizacao_firmware = "Verificação OK. Reinicializando equipamento...";
-                        texto_barra_status_1 = "Software embarcado atualizado com sucesso";
-                        DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                        texto_barra_status = "Software embarcado atualizado com sucesso";
+                        DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
 
                         if (portaSerial.EnviaComandoBootloader(4) == 1)
                         {
@@ -510,8 +510,8 @@ public class Atualizacao_SW_Emb : IDisposable
                     else
                     {
                         MessageBox.Show("Falha na verificação de software", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        texto_barra_status_1 = "Falha na verificação de software";
-                        DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                        texto_barra_status = "Falha na verificação de software";
+                        DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
                         avisos_atualizacao_firmware = "Erro de verificação - falha na atualização de software...";
                         ErroAtualizacao();
                     }
@@ -520,8 +520,8 @@ public class Atualizacao_SW_Emb : IDisposable
                 {
                     ErroAtualizacao();
                     MessageBox.Show("Falha na atualização de software - verificação", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    texto_barra_status_1 = "Falha na atualização de software - verificação";
-                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                    texto_barra_status = "Falha na atualização de software - verificação";
+                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
                     avisos_atualizacao_firmware = "Erro de verificação - falha na atualização de software...";
                 }
 
@@ -561,8 +561,8 @@ public class Atualizacao_SW_Emb : IDisposable
                 {
                     ErroAtualizacao();
                     MessageBox.Show("Falha na atualização de software - gravação final", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    texto_barra_status_1 = "Falha na atualização de software - gravação final";
-                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                    texto_barra_status = "Falha na atualização de software - gravação final";
+                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
                     avisos_atualizacao_firmware = "Falha na atualização de software.";
                 }
 
@@ -620,8 +620,8 @@ public class Atualizacao_SW_Emb : IDisposable
 
                     avisos_atualizacao_firmware = "Gravando novo software...";
 
-                    texto_barra_status_1 = "Atualizando software embarcado";
-                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                    texto_barra_status = "Atualizando software embarcado";
+                    DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
 
                     // Every write pass starts from block 0. A timeout anywhere in the write phase
                     // resumes at state 11 and ends up back here, so all 120 blocks are sent again.
@@ -739,8 +739,8 @@ public class Atualizacao_SW_Emb : IDisposable
                 contador_timeout = 0;
 
                 avisos_atualizacao_firmware = "Procedimento cancelado pelo usuário.";
-                texto_barra_status_1 = "Atualização cancelada";
-                DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status_1);
+                texto_barra_status = "Atualização cancelada";
+                DisparaEventoAtualizaBarraStatusSWEmbarcado(texto_barra_status);
 
                 estado_anterior = 0;
                 estado = 0;
@@ -1123,13 +1123,13 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
     public event _EventHandler_AtualizaBarraStatusSWEmbarcado EventoAtualizaBarraStatusSWEmbarcado;
-    public void DisparaEventoAtualizaBarraStatusSWEmbarcado(string texto_barra_status_1)
+    public void DisparaEventoAtualizaBarraStatusSWEmbarcado(string texto_barra_status)
     {//muda texto da barra de status
         _EventHandler_AtualizaBarraStatusSWEmbarcado handler = EventoAtualizaBarraStatusSWEmbarcado;
 
         if (handler != null)
         {
-            handler(texto_barra_status_1);
+            handler(texto_barra_status);
         }
     }
 

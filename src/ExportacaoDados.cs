@@ -27,7 +27,7 @@ public class ExportacaoDados : IDisposable
 	/// the chart.
 	/// </summary>
 	public     int                 tipo_exportacao;
-	public     string              texto_barra_status_4;
+	public     string              texto_barra_status;
 
 
     public event _EventHandler_AbreSaveDialogCSV   EventoSaveDialogCSV;
@@ -60,8 +60,8 @@ public class ExportacaoDados : IDisposable
 
         if (caminho_arquivo == "CANCELADO")
         {
-            texto_barra_status_4 = "Exportação de dados cancelada";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Exportação de dados cancelada";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return;
         }
 
@@ -72,8 +72,8 @@ public class ExportacaoDados : IDisposable
           // a message.
           System.Windows.Forms.MessageBox.Show("ERRO 080: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
 
-            texto_barra_status_4 = "Erro ao exportar dados";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Erro ao exportar dados";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return;
         }
     } // exportaarquivoscsv
@@ -120,8 +120,8 @@ public class ExportacaoDados : IDisposable
         caminho_arquivo = string.Copy(DisparaEventoAbreSaveDialogTXT());
         if (caminho_arquivo == "CANCELADO")
         {
-            texto_barra_status_4 = "Exportação de dados cancelada";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Exportação de dados cancelada";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return;
         }
 
@@ -129,8 +129,8 @@ public class ExportacaoDados : IDisposable
         // other exports.
         if (!(this.interfaceArquivosExp.EscreveArquivoTXT(caminho_arquivo)))
         {
-            texto_barra_status_4 = "Erro ao exportar dados";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Erro ao exportar dados";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return;
         }
     } // exportacomentariost
@@ -185,8 +185,8 @@ public class ExportacaoDados : IDisposable
         if (arquivo == "CANCELADO")
         {
             arquivo = nome_arquivo_anteriormente_salvo;
-            texto_barra_status_4 = "Procedimento cancelado por usuário";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Procedimento cancelado por usuário";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return false;
         }
         else if (!(this.interfaceArquivosExp.EscreveArquivoFHF(this.arquivo, salvardireto ) ))
@@ -197,8 +197,8 @@ public class ExportacaoDados : IDisposable
             arquivo = nome_arquivo_anteriormente_salvo;
             // On a write failure, arquivo_anteriormente_salvo and nome_arquivo_anteriormente_salvo
             // keep their earlier values.
-            this.texto_barra_status_4 = "Erro ao salvar. Não foi possivel salvar o arquivo especificado";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            this.texto_barra_status = "Erro ao salvar. Não foi possivel salvar o arquivo especificado";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
 
             return false;
         }
@@ -258,8 +258,8 @@ public class ExportacaoDados : IDisposable
         // follows the CSV flow.
         if (arquivo_grafico == "CANCELADO")
         {
-            texto_barra_status_4 = "Exportação de gráfico cancelada";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Exportação de gráfico cancelada";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return;
         }
 
@@ -267,8 +267,8 @@ public class ExportacaoDados : IDisposable
         {
             System.Windows.Forms.MessageBox.Show("ERRO 082: Problema na gravação do arquivo!", "Aviso", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
 
-            texto_barra_status_4 = "Erro ao exportar gráfico";
-            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+            texto_barra_status = "Erro ao exportar gráfico";
+            DisparaEventoAtualizaTextoBarraStatusExportação(texto_barra_status);
             return;
         }
 
@@ -341,9 +341,9 @@ public class ExportacaoDados : IDisposable
     }
 
 
-    public void DisparaEventoAtualizaTextoBarraStatusExportação(string texto_barra_status_4)
+    public void DisparaEventoAtualizaTextoBarraStatusExportação(string texto_barra_status)
     {
-        raise_EventoAtualizaTextoBarraStatusExportação(texto_barra_status_4);
+        raise_EventoAtualizaTextoBarraStatusExportação(texto_barra_status);
     }
 
 
