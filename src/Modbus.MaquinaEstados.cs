@@ -50,7 +50,7 @@ public partial class Modbus
                 dados1.versao_bootloader = InverteOrdem2Bytes(Serial.registradores_modbus[1]);
                 dados1.versao_sw_embarcado = InverteOrdem2Bytes(Serial.registradores_modbus[2]);
                 dados1.numero_serie = InverteOrdem2Bytes(Serial.registradores_modbus[3]);
-                indice_pasta1 = ByteAlto(Serial.registradores_modbus[4]);
+                numero_pastas = ByteAlto(Serial.registradores_modbus[4]);
 
                 if (modo_bootloader)
                 {
@@ -63,8 +63,8 @@ public partial class Modbus
 
                 pastas_transferidas.Clear();
                 indice_pasta = 0;
-                tamanho1 = 0;
-                if (indice_pasta1 == 0)
+                numero_total_medicoes = 0;
+                if (numero_pastas == 0)
                 {
                     FimDownload();
                     break;
@@ -89,25 +89,25 @@ public partial class Modbus
                 pastas_transferidas.Add(pasta1);
 
                 // endereço de cada medição da pasta, na ordem da transferência
-                indice_medicao_referencia_pasta[indice_pasta] = tamanho1;
+                indice_medicao_referencia_pasta[indice_pasta] = numero_total_medicoes;
                 uint endereco_primeira_medicao = LeEnderecoMedicao();
                 for (uint i = 0; i < pasta1.numero_medicoes; i++)
-                    endereco_medicoes_temp[tamanho1 + i] = endereco_primeira_medicao + TAMANHO_REGISTRO_MEDICAO * i;
-                tamanho1 += pasta1.numero_medicoes;
+                    endereco_medicoes_temp[numero_total_medicoes + i] = endereco_primeira_medicao + TAMANHO_REGISTRO_MEDICAO * i;
+                numero_total_medicoes += pasta1.numero_medicoes;
 
                 indice_pasta++;
-                if (indice_pasta < indice_pasta1)
+                if (indice_pasta < numero_pastas)
                 {
                     estado = 5;
                     goto case 5;
                 }
 
-                if (tamanho1 == 0)
+                if (numero_total_medicoes == 0)
                 {
                     FimDownload();
                     break;
                 }
-                passo_medicao_percentual_progressbar = 100f / tamanho1;
+                passo_medicao_percentual_progressbar = 100f / numero_total_medicoes;
                 indice_pasta = 0;
                 indice_medicao = 0;
                 AvancaPastaVazia();
@@ -116,7 +116,7 @@ public partial class Modbus
 
             case 6: // lê o registro da medição indice_medicao
                 if (TransferenciaCancelada()) break;
-                texto_barra_status = "Transferindo medição " + (indice_medicao + 1) + " de " + tamanho1;
+                texto_barra_status = "Transferindo medição " + (indice_medicao + 1) + " de " + numero_total_medicoes;
                 DisparaEventoMensagem_transferencia_SWEmbarcadoDownload(texto_barra_status);
                 EnviaLeitura(6, 4, endereco_medicoes_temp[indice_medicao] / 2, (byte)(TAMANHO_REGISTRO_MEDICAO / 2));
                 break;
@@ -140,7 +140,7 @@ public partial class Modbus
                 estado_percentual_progressbar = (uint)estado_percentual_progressbar_float;
                 DisparaEventoProgressBar(true, (byte)estado_percentual_progressbar);
 
-                if (indice_medicao < tamanho1)
+                if (indice_medicao < numero_total_medicoes)
                 {
                     AvancaPastaVazia();
                     estado = 6;

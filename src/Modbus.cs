@@ -8,10 +8,10 @@ public partial class Modbus : IDisposable
 #region VARS
     //transferencia do software embarcado
     public uint status_atualiza_SW_emb = 0;
-    public byte indice_pasta1;
+    public byte numero_pastas;
     public static uint[] endereco_medicoes_temp;
     public static uint[] indice_medicao_referencia_pasta;
-    public uint tamanho1;
+    public uint numero_total_medicoes;
 
     public bool retry = false;
 

@@ -85,7 +85,7 @@ public class DownloadTests
         _EventHandler_ErroTransferencia aoFalhar = () => erro.Set();
         medidor.modbus.EventoErroTransferencia += aoFalhar;
         medidor.modbus.download_cancelado = false;
-        medidor.modbus.tamanho1 = 1;
+        medidor.modbus.numero_total_medicoes = 1;
         medidor.modbus.indice_medicao = 0;
         Modbus.endereco_medicoes_temp[0] = 0x1FFF0;
         medidor.modbus.estado_anterior = 6;
