@@ -1002,7 +1002,6 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
     public event _EventHandler_AbreOpenDialogFSW EventoOpenDialogFSW;
-    //string
     public string DisparaEventoAbreOpenDialogFSW()
     {
         // This value is returned if there is no handler or if the handler does not overwrite
@@ -1056,7 +1055,6 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
 
-    //void
     private void DisparaTimeOut()
     {
 
@@ -1069,14 +1067,12 @@ public class Atualizacao_SW_Emb : IDisposable
     }
 
 
-    // void
     private void DesligaTimeOut()
     {
         TimerTimeOut.Enabled = false;
 
     }
 
-    // void
     private void ResetaTimeOut()
     {
 
@@ -1101,7 +1097,7 @@ public class Atualizacao_SW_Emb : IDisposable
 
 
     //'Deals with the procedures required when the process is interrupted due to some error
-    private void ErroAtualizacao()//void
+    private void ErroAtualizacao()
     {
         // estado is set to 0 here so that the end of MaquinaEstados hides the progress bar and
         // clears the labels. estado_anterior is cleared so that a timeout firing late does not
