@@ -652,7 +652,6 @@ public class FormPrincipal : Form
         }
 
         grafico.medicao_HFM_1 = pasta.medicao_HFM[indice_medicao];
-        grafico.dados1 = dados;
         grafico.indice_pasta_temp = (int)indice_pasta;
         grafico.valor_medicoes_pasta = valores;
         grafico.string_nome_todas_medicoes_pasta = nomes;

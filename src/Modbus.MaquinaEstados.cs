@@ -208,9 +208,7 @@ public partial class Modbus
 
     private void ErroTransferencia()
     {
-        DesligaTimeOut();
-        estado = 0;
-        estado_anterior = 0;
+        ParaMaquinaEstados();
         DisparaEventoErroTransferencia();
         DisparaEventoProgressBar(false, 0);
         portaSerial.Fechar();
@@ -232,9 +230,7 @@ public partial class Modbus
     {
         if (!download_cancelado)
             return false;
-        DesligaTimeOut();
-        estado = 0;
-        estado_anterior = 0;
+        ParaMaquinaEstados();
         pastas_transferidas.Clear();
         portaSerial.Fechar();
         DisparaEventoProgressBar(false, 0);
